@@ -1,0 +1,9 @@
+using Torteza.Sim.Core;
+using Torteza.Sim.Data;
+using Torteza.Sim.Machines;
+using Torteza.Sim.WorldGen;
+
+namespace Torteza.Sim.Growth;
+
+/// <summary>Three-stage lifecycle, shared by trees, plants, and rocks.</summary>
+public enum GrowthStage { Sapling, Young, Mature }

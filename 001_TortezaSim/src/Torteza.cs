@@ -1,0 +1,28 @@
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
+
+namespace Torteza.Sim.Logistics {
+public static class BeltFilter {
+    public const string Any = "";
+    public const string None = "#none";
+    public const string Overflow = "#overflow";
+    public const int Slots = 3;
+}
+
+public struct BeltItem {
+    public string Item;
+    public int Pos;
+    public int Moved;
+}
+}
+namespace Torteza.Sim.Machines {
+// ---------------------------------------------------------------------------
+// Machines.
+// ---------------------------------------------------------------------------
+public enum MachineStatus {
+    NoRecipe, Working, Idle, OutputFull, NoPower,
+    Overloaded, NoFuel, NothingToPlant, NothingToHarvest, NoVein,
+}
+}

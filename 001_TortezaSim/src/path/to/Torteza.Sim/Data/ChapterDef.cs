@@ -1,0 +1,39 @@
+namespace Torteza.Sim.Data;
+
+/// <summary>How a chapter checks a goal.</summary>
+public enum GoalKind
+{
+    /// <summary>The player has put the named machine (item id, e.g. "machine-lt-assembler") in the workshop.</summary>
+    HaveMachine,
+
+    /// <summary>The workshop's output has reached the item at least Count times (cumulative).</summary>
+    Produced,
+
+    /// <summary>Craft the named machine `Count` more times, adding to what the chapter started with.</summary>
+    CraftMachine
+}
+
+/// <summary>One objective inside a chapter. Goals are evaluated only after every earlier goal
+/// of that chapter is done; the chapter completes when all of its goals are done.</summary>
+public sealed record ChapterGoal(GoalKind Kind, string Item, int Count = 1);
+
+/// <summary>Story chapter data from chapters.json: what to do, what's done when, and the team's notes to the player.</summary>
+public sealed record ChapterDef
+{
+    /// <summary>Chapter number, 1-based, unique, completed in ascending order.</summary>
+    public required int Id { get; init; }
+
+    public required string Name { get; init; }
+
+    /// <summary>Team note shown on the chapter card about what to focus on next.</summary>
+    public string Description { get; init; } = "";
+
+    /// <summary>Item that completes the chapter and lets the player advance.</summary>
+    public required string KeyItem { get; init; }
+
+    /// <summary>Items made available to the player when this chapter completes.</summary>
+    public string[] Unlocks { get; init; } = [];
+
+    /// <summary>The objectives, checked in order.</summary>
+    public ChapterGoal[] Goals { get; init; } = [];
+}
