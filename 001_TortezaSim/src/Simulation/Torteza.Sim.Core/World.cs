@@ -514,8 +514,8 @@ public sealed partial class World
         if (Buildings.IsOccupied(tile)) return ActionError.Occupied;
         if (here.Feature != Feature.None) return ActionError.Blocked;
         var okSoil = item.Sow is { }
-            ? here.Terrain is Terrain.Grass or Terrain.Dirt
-            : here.Terrain is Terrain.Loam or Terrain.Mud;
+            ? here.Terrain is Terrain.Water or Terrain.River
+            : here.Terrain is Terrain.Grass or Terrain.Mud;
         return okSoil ? ActionError.None : ActionError.BadSoil;
     }
 
@@ -716,7 +716,7 @@ public sealed partial class World
             Placement.Shore when tiles.Any(t => Map.GetTile(t).Terrain == Terrain.River) => ActionError.NeedsLand,
             Placement.Shore when !FarmSystem.Area(origin, w, d, 1).Any(t =>
                 (t.X >= origin.X && t.X < origin.X + w || t.Z >= origin.Z && t.Z < origin.Z + d)
-                && Map.GetTile(t).Terrain is Terrain.Grass or Terrain.Dirt) => ActionError.NeedsShore,
+                && Map.GetTile(t).Terrain is Terrain.Water or Terrain.River) => ActionError.NeedsShore,
             _ => ActionError.None,
         };
     }
@@ -896,7 +896,7 @@ public sealed partial class World
         if (save.Version < 7)
             foreach (var b in world.Buildings.All)
                 foreach (var t in b.Tiles)
-                    if (world.Map.GetTile(t).Feature is Feature.Sapling or Feature.Stump) world.Map.SetFeature(t, Feature.None);
+                    if (world.Map.GetTile(t).Feature is Feature.Plant) world.Map.SetFeature(t, Feature.None);
 
         // A saved Plant tile with no growth record behind it walks as open ground.
         foreach (var (tile, feature) in world.Map.Changes.ToList())

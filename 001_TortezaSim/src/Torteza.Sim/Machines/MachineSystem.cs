@@ -74,7 +74,7 @@ public sealed class MachineSystem
     /// <summary>True for the ones that hand their contents over: processors, storage and the harvesting farms, never a delivery.</summary>
     public bool HasOutputs(string machineId)
         => IsProcessor(machineId)
-        || _world.Data.Machines[machineId] is { Storage: true } or { Farm.Kind: FarmKind.Mine or FarmKind.Grove };
+        || _world.Data.Machines[machineId] is { Storage: true } or { Farm.Kind: FarmKind.Mine or FarmKind.Harvest };
 
     /// <summary>True for the ones an item can back up behind: anything with a place to receive.</summary>
     internal bool IsPickyBuilding(int buildingId)
@@ -223,12 +223,12 @@ public sealed class MachineSystem
         if (farm.Kind is FarmKind.Plant)
         {
             if (state.InputItems.Count == 0) return MachineStatus.Idle;        // nothing to put in a hole is the whole of it
-            return _farms.NextPlanterAction(b, farm, state) is not null ? MachineStatus.Working : MachineStatus.NoFarmland; // seeds, and nowhere left to put one
+            return _farms.NextPlanterAction(b, farm, state) is not null ? MachineStatus.Working : MachineStatus.NothingToPlant; // seeds, and nowhere left to put one
         }
         if (state.Target is not null) return MachineStatus.Working;
         if (_farms.NextHarvestTarget(b, farm, state, out var blocked) is not null) return MachineStatus.Working;
         if (blocked) return MachineStatus.OutputFull;
-        return farm.Kind is FarmKind.Mine ? MachineStatus.NoOre : MachineStatus.NoCrops;
+        return farm.Kind is FarmKind.Mine ? MachineStatus.NoVein : MachineStatus.NothingToHarvest;
     }
 
     /// <summary>The burner's gauge: NoRecipe until one is picked, NoFuel while there is none, Working while it burns.</summary>

@@ -2,33 +2,6 @@ using Torteza.Sim.Core;
 
 namespace Torteza.Sim.Data;
 
-/// <summary>Where a machine may be placed relative to structural surfaces.</summary>
-public enum Placement
-{
-    /// <summary>Plain terrain only (default).</summary>
-    Land,
-    /// <summary>Must be adjacent to a structural surface (foundation, wall, etc.).</summary>
-    Wall,
-    /// <summary>Land anywhere, or on a structural surface (ceiling, walls, ranks above).</summary>
-    Anywhere
-}
-
-/// <summary>A machine's interaction with the belt/shaft medium when powered.</summary>
-/// <remarks>Stress/RPM alone don't decide kinetic behavior — a <staging> feedholder and
-/// a <recipe_processing>-guarded press share identical stress. The catalog assigns
-/// the intent explicitly.</remarks>
-public enum KineticRole
-{
-    /// <summary>Constant drain; powers the network but doesn't alter it (default).</summary>
-    None,
-    /// <summary>Cyclic process. Output loads the belts, so when the bottleneck stops
-    /// its cycles the width can grow without slowing anything else (e.g., a treadmill).</summary>
-    Draw,
-    /// <summary>In a cut cog, so it simply spins with its segment: counts at the
-    /// segment's RPM but adds nothing to the segment's load.</summary>
-    Free
-}
-
 /// <summary>An agrarian machine's auto work floor: each cycle takes one block of
 /// <c>Kind</c> within <c>Radius</c> having grown its crop (<see cref="Crops.Growth.Full"/>).
 /// Tree cycles also require no logs on the ground.</summary>

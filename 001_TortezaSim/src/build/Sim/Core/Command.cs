@@ -15,7 +15,7 @@ public sealed record PlaceCommand(string MachineId, GridPos Anchor, Direction Fa
 public sealed record RemoveCommand(GridPos Tile) : Command;
 
 /// <summary>Insert a count of an item into the machine on a tile.</summary>
-public sealed record InsertCommand(GridPos Tile, string Item, int Count) : Command;
+public sealed record InsertCommand(GridPos Tile, string Item, int Count = int.MaxValue) : Command;
 
 /// <summary>Pick the recipe of the machine on a tile.</summary>
 public sealed record SetRecipeCommand(GridPos Tile, string RecipeId) : Command;

@@ -353,7 +353,7 @@ public sealed class BeltSystem
 
         Direction InputSideOf(Building b)
         {
-            if (KindOf(b) != BeltKind.Plain || FedFromBehind(b)) return b.Facing.Opposite();
+            if (KindOf(b) != BeltKind.Straight || FedFromBehind(b)) return b.Facing.Opposite();
             var side = feeders[b.Id].Where(f => !SeamIntoMain(b, f.Belt)).ToList();
             return side.Count == 1 ? side[0].Dir.Opposite() : b.Facing.Opposite();
         }
@@ -372,7 +372,7 @@ public sealed class BeltSystem
                 {
                     if (target.Origin != pos || !CanEnter(target, dir)) continue;
                     // Side-loading onto a plain belt that is also fed from behind lands mid-tile.
-                    int entry = KindOf(target) == BeltKind.Plain && !SeamIntoMain(target, t) && FedFromBehind(target) ? 120 : 0;
+                    int entry = KindOf(target) == BeltKind.Straight && !SeamIntoMain(target, t) && FedFromBehind(target) ? 120 : 0;
                     link.Outs.Add(new Out(target.Id, true, entry, slot));
                 }
                 else if (_world.Machines.HasState(target.MachineId))

@@ -37,7 +37,7 @@ public sealed class Inventory
         return true;
     }
 
-    public bool TryRemove(string item, int count) =>
+    public bool TryRemove(string item, int count = 1) =>
         TryRemove([new ItemStack(item, count)]);
 
     private void Remove(string item, int count)

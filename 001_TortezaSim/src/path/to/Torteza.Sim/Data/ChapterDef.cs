@@ -1,18 +1,5 @@
 namespace Torteza.Sim.Data;
 
-/// <summary>How a chapter checks a goal.</summary>
-public enum GoalKind
-{
-    /// <summary>The player has put the named machine (item id, e.g. "machine-lt-assembler") in the workshop.</summary>
-    HaveMachine,
-
-    /// <summary>The workshop's output has reached the item at least Count times (cumulative).</summary>
-    Produced,
-
-    /// <summary>Craft the named machine `Count` more times, adding to what the chapter started with.</summary>
-    CraftMachine
-}
-
 /// <summary>One objective inside a chapter. Goals are evaluated only after every earlier goal
 /// of that chapter is done; the chapter completes when all of its goals are done.</summary>
 public sealed record ChapterGoal(GoalKind Kind, string Item, int Count = 1);

@@ -45,3 +45,18 @@ public sealed record PlayerSave(
     /// <summary>The body's live tick-loop state and transient movement, if any.</summary>
     public PlayerBodySave? Body { get; init; }
 }
+
+/// <summary>One item on a belt and where along the tile it sits.</summary>
+public sealed record BeltItemSave(string Item, int Pos);
+
+/// <summary>A tile whose feature play has changed from what the generator made.</summary>
+public sealed record FeatureChange(int X, int Z, Torteza.Sim.WorldGen.Feature Feature);
+
+/// <summary>A queued craft and how far along it is.</summary>
+public sealed record CraftJobSave(string RecipeId, long Progress);
+
+/// <summary>A sapling in the ground: what it is and the tick it went in.</summary>
+public sealed record PlantSave(int X, int Z, string ItemId, long PlantedTick);
+
+/// <summary>A tile cut back and the tick it was cut, for its regrowth clock.</summary>
+public sealed record RegrowthSave(int X, int Z, long HarvestedTick);
