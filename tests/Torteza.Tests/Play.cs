@@ -78,4 +78,57 @@ public static class Play
             Assert.Equal(ActionError.None, Error(w, new LaunchCommand(pad.Origin)));
         }
     }
+
+    /// <summary>The tile <paramref name="forward"/> steps along <paramref name="dir"/> and <paramref name="right"/> steps to its right.</summary>
+    public static GridPos At(GridPos start, Direction dir, int forward, int right = 0)
+    {
+        GridPos f = dir.ToOffset(), r = dir.RotateClockwise().ToOffset();
+        return new GridPos(start.X + f.X * forward + r.X * right, start.Z + f.Z * forward + r.Z * right);
+    }
+
+    public static bool Open(World w, GridPos t) =>
+        w.Map.GetTile(t) is { IsSolidGround: true, Feature: Feature.None } && !w.Buildings.IsOccupied(t);
+
+    /// <summary>Gives the player the cost and places the machine there, standing on the spot.</summary>
+    public static Building Place(World w, string machineId, GridPos at, Direction facing)
+    {
+        w.Inventory.Add(Shipped.Data.Machines[machineId].Cost);
+        StandAt(w, at);
+        Assert.Equal(ActionError.None, Error(w, new PlaceCommand(machineId, at, facing)));
+        return w.Buildings.At(at)!;
+    }
+
+    /// <summary>
+    /// Places a water wheel on the river where one of its ports opens onto a run of open land
+    /// <paramref name="length"/> tiles long and 2 x <paramref name="side"/> + 1 wide, that also passes
+    /// <paramref name="also"/>; returns the run's first tile and its direction.
+    /// </summary>
+    public static (GridPos Start, Direction Dir) WheelAndRun(World w, int length, int side = 0, Func<GridPos, Direction, bool>? also = null)
+    {
+        var def = Shipped.Data.Machines["water_wheel"];
+        w.Inventory.Add(def.Cost);
+        (GridPos Anchor, Direction Facing, GridPos Start, Direction Dir)? found = null;
+        Find(w, anchor =>
+        {
+            if (w.Map.GetTile(anchor).Terrain != Terrain.River) return false;
+            foreach (var facing in Enum.GetValues<Direction>())
+            {
+                if (!Placeable(w, "water_wheel", anchor, facing)) continue;
+                var (width, depth) = Footprint.Size(def, facing);
+                var body = new Building(0, "water_wheel", Footprint.Origin(anchor, width, depth), facing, width, depth);
+                foreach (var (port, dir) in Torteza.Sim.Kinetics.KineticSystem.Ports(body, def))
+                {
+                    var start = port.Neighbor(dir);
+                    var run = Enumerable.Range(0, length).SelectMany(i => Enumerable.Range(-side, 2 * side + 1).Select(j => At(start, dir, i, j)));
+                    if (!run.All(t => Open(w, t) && !body.Tiles.Contains(t)) || (also != null && !also(start, dir))) continue;
+                    found = (anchor, facing, start, dir);
+                    return true;
+                }
+            }
+            return false;
+        });
+        StandAt(w, found!.Value.Anchor);
+        Assert.Equal(ActionError.None, Error(w, new PlaceCommand("water_wheel", found.Value.Anchor, found.Value.Facing)));
+        return (found.Value.Start, found.Value.Dir);
+    }
 }

@@ -9,7 +9,7 @@ namespace Torteza.Tests;
 /// <summary>The player's own jobs, driven through World.Submit and World.Step as the View does.</summary>
 public class PlayerJobTests
 {
-    static bool Open(World w, GridPos t) => w.Map.GetTile(t) is { Terrain: Terrain.Grass, Feature: Feature.None } && !w.Buildings.IsOccupied(t);
+    static bool Open(World w, GridPos t) => w.Map.GetTile(t).Terrain == Terrain.Grass && Play.Open(w, t);
 
     [Fact]
     public void MoveWalksAndSprintDrainsStamina()
