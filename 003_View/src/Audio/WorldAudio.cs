@@ -63,7 +63,7 @@ namespace Torteza.Audio
                 _machines.Add((new LoopLayer(this, "Sfx", true, $"Machine{i}")
                                    { FadeSpeed = 2.5f, BaseDb = -6 }, null));
 
-            Audio?.SetMusicContext(_showcase ? MusicContext.Gathering : MusicContext.Countryside);
+            Audio?.SetMusicContext(_showcase ? MusicContext.Menu : MusicContext.Day);
         }
 
         public override void _ExitTree()
@@ -140,7 +140,7 @@ namespace Torteza.Audio
                 for (int dx = -WaterRadius; dx <= WaterRadius; dx++)
                 {
                     var t = map.GetTile(new GridPos(ear.X + dx, ear.Z + dz));
-                    if (t.Terrain is Terrain.Deep or Terrain.Water)
+                    if (t.Terrain is Terrain.River or Terrain.Water)
                         best = Mathf.Min(best, Mathf.Sqrt(dx * dx + dz * dz));
                 }
             _waterNear = best == float.MaxValue ? 0f : Mathf.Clamp(1f - best / WaterRadius, 0f, 1f);
@@ -149,7 +149,7 @@ namespace Torteza.Audio
         /// <summary>
         /// What counts as running: a crafting station while an online player with queued jobs can
         /// reach one of its tiles, a producer while its network is powered, and a processor or farm
-        /// while its status is <see cref="MachineStatus.Active"/>.
+        /// while its status is <see cref="MachineStatus.Working"/>.
         /// </summary>
         public static bool IsWorking(World world, Building b, MachineDef def, NetworkInfo net)
         {
@@ -157,9 +157,9 @@ namespace Torteza.Audio
                 return world.Players.Any(p =>
                     p.Online && p.Crafting.Jobs.Count > 0
                     && b.Tiles.Any(p.Body.CanReach));
-            if (def.Kinetic == KineticRole.Producer) return net is { Powered: true };
+            if (def.Kinetic == KineticRole.Source) return net is { Powered: true };
             if ((world.Machines.IsProcessor(b.MachineId) || def.Farm is not null)
-                && world.Machines.Status(b) == MachineStatus.Active)
+                && world.Machines.Status(b) == MachineStatus.Working)
                 return true;
             return false;
         }
@@ -181,7 +181,7 @@ namespace Torteza.Audio
                 foreach (var b in World.Buildings.All)
                 {
                     var def = World.Data.Machines[b.MachineId];
-                    if (def.IsBelt || def.Kinetic is KineticRole.Repeater or KineticRole.Gear) continue;
+                    if (def.IsBelt || def.Kinetic is KineticRole.Shaft or KineticRole.Cog) continue;
                     if (!SoundBank.Has(SoundOf(def))) continue;
                     var at = GridMath.FootprintCenter(b.Origin, b.Width, b.Depth);
                     if (at.DistanceTo(ear) > MachineRadius) continue;
@@ -229,7 +229,7 @@ namespace Torteza.Audio
                     var placed = World.Buildings.ById(p.BuildingId);
                     if (placed is null) break;
                     var pd = World.Data.Machines[placed.MachineId];
-                    Audio.PlayAt(pd is not null && (pd.IsBelt || pd.Kinetic is KineticRole.Repeater or KineticRole.Gear)
+                    Audio.PlayAt(pd is not null && (pd.IsBelt || pd.Kinetic is KineticRole.Shaft or KineticRole.Cog)
                                      ? "build_belt" : "build_place", CenterOf(placed));
                     break;
                 case MachineUpgraded u:
@@ -284,10 +284,10 @@ namespace Torteza.Audio
             if (!World.Data.Recipes.TryGetValue(recipeId, out var r)) return null;
             return r.Harvest switch
             {
-                Feature.Tree or Feature.Tree2 => "harvest_tree",
-                Feature.Rock => "harvest_rock",
-                Feature.CoalSeam => SoundBank.FirstExisting("harvest_coal", "harvest_rock") ?? "harvest_coal",
-                Feature.KelpSpot => "harvest_seaweed",
+                Feature.Tree or Feature.Plant => "harvest_tree",
+                Feature.RockVein => "harvest_rock",
+                Feature.CoalVein => SoundBank.FirstExisting("harvest_coal", "harvest_rock") ?? "harvest_coal",
+                Feature.Seaweed => "harvest_seaweed",
                 _ => null,
             };
         }
@@ -311,9 +311,9 @@ namespace Torteza.Audio
                 case "chop" when view.State.Body.HarvestTarget is { } t:
                     var what = World.Map.GetTile(t).Feature switch
                     {
-                        Feature.Tree or Feature.Tree2 => "chop_wood",
-                        Feature.Rock or Feature.CoalSeam => "chop_stone",
-                        Feature.KelpSpot => "chop_seaweed",
+                        Feature.Tree or Feature.Plant => "chop_wood",
+                        Feature.RockVein or Feature.CoalVein => "chop_stone",
+                        Feature.Seaweed => "chop_seaweed",
                         _ => null,
                     };
                     if (what is not null) Audio.PlayAt(what, GridMath.TileCenter(t), bus - 2f, .08f);
@@ -331,10 +331,10 @@ namespace Torteza.Audio
             var tile = map.GetTile(new GridPos((int)Math.Floor(x), (int)Math.Floor(z)));
             var base_ = tile.Terrain switch
             {
-                Terrain.Deep or Terrain.Water => "step_water",
+                Terrain.River or Terrain.Water => "step_water",
                 Terrain.Sand => "step_sand",
                 Terrain.Mud => "step_mud",
-                Terrain.Stone => "step_stone",
+                Terrain.Rock => "step_stone",
                 Terrain.Snow => "step_snow",
                 _ => "step_grass",
             };

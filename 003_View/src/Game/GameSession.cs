@@ -319,7 +319,7 @@ public partial class GameSession : Node
         _pending = null;
 
         // Joined to a host: the world the server sent takes over instead of a save file.
-        if (Client is { State: Torteza.Net.LockstepClient.ClientState.InWorld } client
+        if (Client is { State: Torteza.Net.LockstepClient.ClientState.Playing } client
             && client.World is { } live)
         {
             CurrentSaveId = "";

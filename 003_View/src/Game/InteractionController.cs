@@ -140,7 +140,7 @@ public partial class InteractionController : Node
         }
         // Aim only at tiles with a feature; a lake counts only while it can be harvested.
         var aimedAt = HoverTile is { } aim && _host.World.Map.GetTile(aim) is { Feature: not Feature.None }
-                      && !(_host.World.Map.GetTile(aim) is { Feature: Feature.Lake }
+                      && !(_host.World.Map.GetTile(aim) is { Feature: Feature.Seaweed }
                            && _host.World.CanHarvest(aim, out _, _host.Me) != ActionError.None)
             ? HoverTile
             : null;
@@ -275,7 +275,7 @@ public partial class InteractionController : Node
     private bool IsLinePiece(string machineId)
     {
         var def = _host.World.Data.Machines[machineId];
-        return (def != null && def.IsBelt && def.BeltKind == BeltKind.Ground) || def.Kinetic == KineticRole.Shaft;
+        return (def != null && def.IsBelt && def.BeltKind == BeltKind.Straight) || def.Kinetic == KineticRole.Shaft;
     }
 
     /// <summary>The drag: empty tiles the swipe passes over become the item. The first cell

@@ -21,7 +21,7 @@ public static class ShowcaseWorld
 
     public static World Create(GameData data)
     {
-        var w = new World(data, Torteza.Sim.WorldGen.WorldSeed.FromText(SeedText), Planet.Natura);
+        var w = new World(data, Torteza.Sim.WorldGen.WorldSeed.FromText(SeedText), Planet.Earth);
         w.Join("showcase", "Lenhador");
         var spawn = w.Map.Spawn;
         foreach (var it in data.Items.Values.Where(i => !data.Machines.ContainsKey(i.Id)))

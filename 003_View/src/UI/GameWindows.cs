@@ -47,12 +47,12 @@ public partial class GameWindows : Control
     {
         _host = GetNode<SimulationHost>("%SimulationHost");
         _interaction = GetNode<InteractionController>("%InteractionController");
-        SetAnchorsPreset(PresetMode.FullRect);
+        SetAnchorsPreset(LayoutPreset.FullRect);
         MouseFilter = MouseFilterEnum.Ignore;
 
         _dim = new ColorRect { Color = new Color(0.06f, 0.04f, 0.02f, 0.5f), Visible = false };
         _dim.MouseFilter = MouseFilterEnum.Stop;
-        _dim.SetAnchorsPreset(PresetMode.FullRect);
+        _dim.SetAnchorsPreset(LayoutPreset.FullRect);
         _dim.GuiInput += e =>
         {
             if (e is InputEventMouseButton { Pressed: true }) Close();
@@ -60,7 +60,7 @@ public partial class GameWindows : Control
         AddChild(_dim);
 
         var anchor = new CenterContainer { MouseFilter = MouseFilterEnum.Ignore };
-        anchor.SetAnchorsPreset(PresetMode.FullRect);
+        anchor.SetAnchorsPreset(LayoutPreset.FullRect);
         AddChild(anchor);
         _panel = new PanelContainer { Visible = false, ThemeTypeVariation = "WindowPanel" };
         anchor.AddChild(_panel);
@@ -252,7 +252,7 @@ public partial class GameWindows : Control
                 _status.Text = Texts.Status(status) + (net != null ? "   ·   " + Texts.Network(net) : "");
                 _status.Modulate = status switch
                 {
-                    MachineStatus.Running => new Color(0.75f, 1f, 0.75f),
+                    MachineStatus.Working => new Color(0.75f, 1f, 0.75f),
                     MachineStatus.Idle => Colors.White,
                     _ => new Color(1f, 0.72f, 0.55f),
                 };
@@ -376,7 +376,7 @@ public partial class GameWindows : Control
     {
         var state = World.Machines.StateOf(building.Id);
         var tile = building.Origin;
-        var planter = farm.Kind == FarmKind.Planter;
+        var planter = farm.Kind == FarmKind.Plant;
         Header(Texts.ItemName(Data, building.MachineId), planter
             ? "Clique numa muda, alga ou adubo do inventário para colocar · clique na entrada para devolver"
             : "Clique na saída para retirar · a área de trabalho fica marcada no chão");
@@ -414,7 +414,7 @@ public partial class GameWindows : Control
         }
         panel.AddChild(stock);
 
-        panel.AddChild(UiKit.Label(planter ? "PLANTANDO" : farm.Kind == FarmKind.Quarry ? "MINERANDO" : "COLHENDO", 12, 0.55f));
+        panel.AddChild(UiKit.Label(planter ? "PLANTANDO" : farm.Kind == FarmKind.Mine ? "MINERANDO" : "COLHENDO", 12, 0.55f));
         _progress = new ProgressBar { ShowPercentage = false, MaxValue = 1, CustomMinimumSize = new Vector2(200, 10) };
         panel.AddChild(_progress);
     }
@@ -624,7 +624,7 @@ public partial class GameWindows : Control
     private void BuildBeltFilterWindow(Building building)
     {
         var def = Data.Machines[building.MachineId];
-        var exit = def.BeltKind == BeltKind.Packager;
+        var exit = def.BeltKind == BeltKind.Splitter;
         var tile = building.Origin;
         Header(def.Name, exit
             ? "Escolha o que sai por cada lado (olhando para onde ele aponta). O item vai para a saída com o nome dele;\nsem nenhuma, para as de \"qualquer item\"; se essas estiverem cheias, para a de \"excesso\"."

@@ -5,6 +5,7 @@ using System.Linq;
 using Torteza.Game;
 using Torteza.Sim.Core;
 using Torteza.Sim.Data;
+using Torteza.Sim.Logistics;
 using Godot;
 
 public partial class BuildingRenderer : Node3D
@@ -18,6 +19,7 @@ public partial class BuildingRenderer : Node3D
 
     private readonly Dictionary<string, Material> _materials = [];
     private readonly List<Visual> _visuals = [];
+    private readonly Dictionary<string, MultiMeshInstance3D> _beltItems = [];
 
     private Material _dark = null!;
     private Material _metal = null!;
@@ -47,6 +49,7 @@ public partial class BuildingRenderer : Node3D
             Rebuild();
         }
 
+        UpdateBeltItems(world);
         var dt = (float)delta;
         foreach (var visual in _visuals)
         {
@@ -59,7 +62,7 @@ public partial class BuildingRenderer : Node3D
                 continue;
             }
 
-            if (visual.Def.Kinetic == KineticRole.Solver && world.Machines.Status(visual.Building) != Torteza.Sim.Machines.MachineStatus.Running)
+            if (visual.Def.Kinetic == KineticRole.Consumer && world.Machines.Status(visual.Building) != Torteza.Sim.Machines.MachineStatus.Working)
             {
                 continue;
             }
@@ -78,11 +81,49 @@ public partial class BuildingRenderer : Node3D
         }
 
         this._visuals.Clear();
+        this._beltItems.Clear();
         foreach (var building in _host.World.Buildings.All)
         {
             var visual = new Visual { Building = building, Def = _host.World.Data.Machines[building.MachineId] };
             this.AddChild(Build(visual));
             this._visuals.Add(visual);
+        }
+    }
+
+    /// <summary>The items riding the belts, one MultiMesh per item (BeltItems_id): a small box in the item's
+    /// colour, along its belt from the side it came in through the centre to the front.</summary>
+    private void UpdateBeltItems(World world)
+    {
+        var byItem = new Dictionary<string, List<Transform3D>>();
+        foreach (var b in world.Buildings.All)
+        {
+            if (world.Belts.StateOf(b.Id) is not { Items.Count: > 0 } belt) continue;
+            var from = world.Belts.InputSide(b).ToOffset();
+            var to = b.Facing.ToOffset();
+            foreach (var item in belt.Items)
+            {
+                var t = item.Pos / (float)BeltSystem.Length;
+                var along = t < 0.5f ? new Vector3(from.X, 0, from.Z) * (0.5f - t) : new Vector3(to.X, 0, to.Z) * (t - 0.5f);
+                if (!byItem.TryGetValue(item.Item, out var list)) byItem[item.Item] = list = [];
+                list.Add(new Transform3D(Basis.Identity, GridMath.TileCenter(b.Origin) + along + new Vector3(0, 0.3f, 0)));
+            }
+        }
+        foreach (var (id, node) in _beltItems)
+            if (!byItem.ContainsKey(id)) node.Multimesh.VisibleInstanceCount = 0;
+        foreach (var (id, list) in byItem)
+        {
+            if (!_beltItems.TryGetValue(id, out var node))
+            {
+                var size = GridMath.BeltItemSize * 0.8f;
+                var mesh = new BoxMesh { Size = new Vector3(size, size, size), Material = ModelLibrary.Stylized(new Color(world.Data.Items[id].Color)) };
+                node = new MultiMeshInstance3D { Name = "BeltItems_" + id, Multimesh = new MultiMesh { TransformFormat = MultiMesh.TransformFormatEnum.Transform3D, Mesh = mesh } };
+                AddChild(node);
+                _beltItems[id] = node;
+            }
+            var mm = node.Multimesh;
+            if (mm.InstanceCount < list.Count) mm.InstanceCount = list.Count;
+            mm.VisibleInstanceCount = list.Count;
+            for (var i = 0; i < list.Count; i++) mm.SetInstanceTransform(i, list[i]);
         }
     }
 
@@ -113,19 +154,19 @@ public partial class BuildingRenderer : Node3D
             return root;
         }
 
-        var lateral = v.Def.Kinetic == KineticRole.Processor ? building.Depth >= building.Width : building.Facing is Direction.North or Direction.South;
+        var lateral = v.Def.Kinetic == KineticRole.Source ? building.Depth >= building.Width : building.Facing is Direction.North or Direction.South;
         var pivot = new Node3D { RotationDegrees = new Vector3(0, lateral ? 90 : 0, 0) };
         holder.AddChild(pivot);
         var material = this.MaterialFor(building.MachineId);
 
         switch (v.Def.Kinetic)
         {
-            case KineticRole.BeltDrive:
+            case KineticRole.Shaft:
                 var roller = Spinner(pivot, v, new Vector3(0, 0.45f, 0), Vector3.Right);
                 AddMesh(v, roller, new BoxMesh { Size = new Vector3(1f, 0.2f, 0.2f) }, Vector3.Zero, material);
                 AddMesh(v, roller, new BoxMesh { Size = new Vector3(0.08f, 0.26f, 0.08f) }, new Vector3(0.30f, 0, 0), this._dark);
                 break;
-            case KineticRole.Generator:
+            case KineticRole.Cog:
                 var rotor = Spinner(holder, v, new Vector3(0, 0.45f, 0), Vector3.Up);
                 AddMesh(v, rotor, new CylinderMesh { TopRadius = 0.34f, BottomRadius = 0.34f, Height = 0.16f, RadialSegments = 16 }, Vector3.Zero, material);
                 for (var i = 0; i < 8; i++)
@@ -141,7 +182,7 @@ public partial class BuildingRenderer : Node3D
                 }
 
                 break;
-            case KineticRole.Processor:
+            case KineticRole.Source:
                 var lineLength = Mathf.Max(building.Width, building.Depth);
                 var spindle = Spinner(pivot, v, new Vector3(0, 0.55f, 0), Vector3.Right);
                 AddMesh(v, spindle, new BoxMesh { Size = new Vector3(lineLength, 0.16f, 0.16f) }, Vector3.Zero, this._dark);
@@ -159,7 +200,7 @@ public partial class BuildingRenderer : Node3D
                 }
 
                 break;
-            case KineticRole.Solver:
+            case KineticRole.Consumer:
                 var height = MachineVisuals.Height(building.MachineId) * 0.65f;
                 AddMesh(v, holder, new BoxMesh { Size = new Vector3(building.Width - 0.12f, height, building.Depth - 0.12f) }, new Vector3(0, height / 2, 0), material);
                 var cone = Spinner(pivot, v, new Vector3(0, height, 0), Vector3.Back);
@@ -238,11 +279,11 @@ public partial class BuildingRenderer : Node3D
         return particles;
     }
 
-    private void UpdateEffects(Visual v, SimWorld world, Torteza.Sim.Kinetics.NetworkInfo? net)
+    private void UpdateEffects(Visual v, World world, Torteza.Sim.Kinetics.NetworkInfo? net)
     {
         var working = v.Def.Crafting
             ? world.Players.Any(p => p.Online && p.Crafting.Jobs.Count > 0 && v.Building.Tiles.Any(p.Body.CanReach))
-            : (world.Machines.IsProcessor(v.Building.MachineId) || v.Def.Farm != null) && world.Machines.Status(v.Building) == Torteza.Sim.Machines.MachineStatus.Running;
+            : (world.Machines.IsProcessor(v.Building.MachineId) || v.Def.Farm != null) && world.Machines.Status(v.Building) == Torteza.Sim.Machines.MachineStatus.Working;
         var working2 = working && !_host.Paused;
         foreach (var emitter in v.Smoke)
         {

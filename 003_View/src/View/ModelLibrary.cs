@@ -185,7 +185,7 @@ public static class ModelLibrary
         var roll = Hash.Unit(32485, x, z);
         var id = biome switch
         {
-            Biome.Snow or Biome.Taiga => roll < 0.6 ? "tree_pine" : "tree_pine_tall",
+            Biome.Mountains or Biome.Taiga => roll < 0.6 ? "tree_pine" : "tree_pine_tall",
             Biome.Swamp => "tree_swamp",
             Biome.Desert => "cactus",
             // Forest: mostly oaks and mature trees, with a few pines and autumn trees.

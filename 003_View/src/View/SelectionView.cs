@@ -151,9 +151,9 @@ public partial class SelectionView : Node3D
         for (var i = 0; i < tiles.Count; i++)
         {
             var pos = tiles[i];
-            var wet = world.Map.GetTile(pos).Terrain is Terrain.Water or Terrain.DeepWater;
+            var wet = world.Map.GetTile(pos).Terrain is Terrain.Water or Terrain.River;
 
-            var useful = (def.Kind == FarmKind.Garden
+            var useful = (def.Kind == FarmKind.Plant
                 ? plantables.Any(item => world.CanPlantTile(pos, item) == ActionError.None)
                 : world.MachineCollectable(pos, def.Kind) is not null);
             var y = Mathf.Max(WorldRenderer.GroundHeight(world.Map, pos.X + 0.5f, pos.Z + 0.5f), -0.08f)

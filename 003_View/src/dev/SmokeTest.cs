@@ -371,7 +371,7 @@ namespace Torteza.Dev
                 for (var dx = -3; dx <= 3 && other == null; dx++)
                 {
                     var p = new GridPos(tile.X + dx, tile.Z + dz);
-                    if (p != tile && world.CanPlace("workbench", p, Direction.South) == ActionError.Ok) other = p;
+                    if (p != tile && world.CanPlace("workbench", p, Direction.South) == ActionError.None) other = p;
                 }
             Check(other != null, "achou lugar livre para outra bancada");
             if (other != null)
@@ -496,7 +496,7 @@ namespace Torteza.Dev
                 for (var dx = -4; dx <= 4 && tree == null; dx++)
                 {
                     var p = new GridPos(tile.X + dx, tile.Z + dz);
-                    if (world.CanHarvest(p, out _) == ActionError.Ok) tree = p;
+                    if (world.CanHarvest(p, out _) == ActionError.None) tree = p;
                 }
             if (tree != null)
             {
@@ -572,8 +572,8 @@ namespace Torteza.Dev
             }
 
             friend.Connect($"127.0.0.1:{server.Port}");
-            for (var i = 0; i < 300 && friend.State != LockstepClient.ClientState.Online; i++) await Pump(1);
-            Check(friend.State == LockstepClient.ClientState.Online && friend.PlayerId != host.LocalPlayerId,
+            for (var i = 0; i < 300 && friend.State != LockstepClient.ClientState.Playing; i++) await Pump(1);
+            Check(friend.State == LockstepClient.ClientState.Playing && friend.PlayerId != host.LocalPlayerId,
                   $"amigo entra e recebe o mundo (jogador {friend.PlayerId})");
             var remote = friend.World!;
             if (remote == null) { friend.Dispose(); session.LeaveNetwork(); return; }
@@ -788,13 +788,13 @@ namespace Torteza.Dev
                 for (var dx = -3; dx <= 3; dx++)
                 {
                     var p = new GridPos(start.X + dx, start.Z + dz);
-                    if (spots.Count < 9 && p != start && world.CanPlant(p, "sapling") == ActionError.Ok) spots.Add(p);
+                    if (spots.Count < 9 && p != start && world.CanPlant(p, "sapling") == ActionError.None) spots.Add(p);
                 }
             Check(spots.Count >= 6, $"achou grama livre para plantar ({spots.Count})");
             foreach (var p in spots)
                 world.Submit(new PlantCommand(p, "sapling"), 1);
             await Seconds(0.15);
-            Check(spots.All(t => world.Map.GetTile(t).Feature == Feature.Sapling), "mudas plantadas");
+            Check(spots.All(t => world.Map.GetTile(t).Feature == Feature.Plant), "mudas plantadas");
 
             // adubo em quantidades diferentes: 0, 2 e 4 por muda
             for (var i = 0; i < spots.Count; i++)
@@ -808,7 +808,7 @@ namespace Torteza.Dev
             Check(game.FindChildren("Plants_*", "", true, false).OfType<MultiMeshInstance3D>()
                       .Any(m => m.Multimesh.InstanceCount > 0), "plantas desenhadas");
             var grown = spots.First(t => world.PlantStage(t) == GrowthStage.Mature);
-            Check(world.CanHarvest(grown, out _) == ActionError.Ok, "árvore plantada adulta pode ser cortada");
+            Check(world.CanHarvest(grown, out _) == ActionError.None, "árvore plantada adulta pode ser cortada");
             var growing = spots.First(t => world.PlantStage(t) != GrowthStage.Mature);
             Check(world.CanHarvest(growing, out _) == ActionError.NotGrown, "planta crescendo não pode ser cortada");
             await Shot("15-fazenda");
@@ -829,7 +829,7 @@ namespace Torteza.Dev
                 for (var x = -12; x <= 12; x++)
                 {
                     var f = world.Map.GetTile(new GridPos(center.X + x, center.Z + z)).Feature;
-                    hadCoal |= f == Feature.Coal;
+                    hadCoal |= f == Feature.CoalVein;
                     hadSeaweed |= f == Feature.Seaweed;
                 }
             Check(hadCoal && hadSeaweed, "carvão e alga perto do começo");
@@ -865,7 +865,7 @@ namespace Torteza.Dev
             await Frames(1);
             await Ticks(host, 3);
             await Frames(2);
-            Check(world.Machines.Status(furnace) == MachineStatus.Running, "carvão acende a fornalha");
+            Check(world.Machines.Status(furnace) == MachineStatus.Working, "carvão acende a fornalha");
             var burn = game.FindChild("Burn", true, false) as ProgressBar;
             Check(burn != null && burn.Value > 0, "barra da chama aparece");
             await Shot("16-fornalha-janela");
@@ -935,7 +935,7 @@ namespace Torteza.Dev
             await Ticks(host, 2);
             Check(world.Inventory.Count("sapling") == 0 && world.Machines.StateOf(planter.Id).Input.GetValueOrDefault("sapling") >= 6,
                   "mudas entram no plantador pela janela");
-            Check(world.Machines.Status(planter) == MachineStatus.Running, "plantador trabalhando");
+            Check(world.Machines.Status(planter) == MachineStatus.Working, "plantador trabalhando");
             await Frames(2);
             await Shot("18-plantador-janela");
             windows.Close();
@@ -997,12 +997,12 @@ namespace Torteza.Dev
                     for (var dx = -r; dx <= r && drillSpot == null; dx++)
                     {
                         var t = new GridPos(sc.X + dx, sc.Z + dz);
-                        if (world.Map.GetTile(t).Feature != Feature.MineOre) continue;
+                        if (world.Map.GetTile(t).Feature != Feature.RockVein) continue;
                         foreach (var dir in new[] { Direction.North, Direction.East, Direction.South, Direction.West })
                         {
                             var n = t.Neighbor(dir);
                             world.Player.Teleport(n.X + 0.5, n.Z + 0.5);
-                            if (world.CanPlace("drill", n, Direction.South) == ActionError.Ok) { drillSpot = n; break; }
+                            if (world.CanPlace("drill", n, Direction.South) == ActionError.None) { drillSpot = n; break; }
                         }
                     }
             Check(drillSpot != null, "achou lugar para a perfuratriz encostada num veio de rocha");
@@ -1036,7 +1036,7 @@ namespace Torteza.Dev
             // a lavadora só funciona perto da água
             var away = world.Player.Tile;
             var washerError = world.CanPlace("washer", away, Direction.South);
-            Check(washerError is ActionError.TooFar or ActionError.NoRoom or ActionError.NeedsWater, "lavadora só na beira d'água");
+            Check(washerError is ActionError.OutOfReach or ActionError.Occupied or ActionError.NeedsWater, "lavadora só na beira d'água");
 
             world.Player.Teleport(before.Item1, before.Item2);
             await Frames(2);
@@ -1078,19 +1078,19 @@ namespace Torteza.Dev
                         w.Player.Teleport(anchor.X + 0.5, anchor.Z + 0.5);
                         foreach (var wdir in Enum.GetValues<Direction>())
                         {
-                            if (w.CanPlace("water_wheel", anchor, wdir) != ActionError.Ok) continue;
+                            if (w.CanPlace("water_wheel", anchor, wdir) != ActionError.None) continue;
                             var (width, length) = Footprint.Size(wheelDef, wdir);
                             foreach (var (portPos, portDir) in KineticSystem.Ports(
                                          new Building(0, "water_wheel", Footprint.Origin(anchor, width, length), wdir, width, length), wheelDef))
                             {
                                 var cog = portPos.Neighbor(portDir);
                                 var planter = cog.Neighbor(portDir);
-                                if (w.CanPlace("cogwheel", cog, portDir) != ActionError.Ok) continue;
-                                if (w.CanPlace("planter", planter, Direction.South) != ActionError.Ok) continue;
+                                if (w.CanPlace("cogwheel", cog, portDir) != ActionError.None) continue;
+                                if (w.CanPlace("planter", planter, Direction.South) != ActionError.None) continue;
                                 foreach (var side in new[] { portDir.RotateClockwise(), portDir.RotateCounterClockwise() })
                                 {
                                     var harvester = cog.Neighbor(side);
-                                    if (w.CanPlace("harvester", harvester, Direction.South) == ActionError.Ok)
+                                    if (w.CanPlace("harvester", harvester, Direction.South) == ActionError.None)
                                         return new FarmLayout(anchor, wdir, cog, portDir, planter, harvester);
                                 }
                             }
@@ -1101,7 +1101,7 @@ namespace Torteza.Dev
 
         static BeltLayout? FindBeltLayout(World w, GridPos saw, Direction dir)
         {
-            bool Ok(string id, GridPos p, Direction d) => w.CanPlace(id, p, d) == ActionError.Ok;
+            bool Ok(string id, GridPos p, Direction d) => w.CanPlace(id, p, d) == ActionError.None;
             var candidates = new[] { dir, dir.RotateClockwise(), dir.RotateCounterClockwise() };
             foreach (var belt in candidates)
             {
@@ -1134,7 +1134,7 @@ namespace Torteza.Dev
                     for (var dx = -r; dx <= r; dx++)
                     {
                         var p = new GridPos(start.X + dx, start.Z + dz);
-                        if (w.CanPlace(machineId, p, Direction.North) == ActionError.Ok) return p;
+                        if (w.CanPlace(machineId, p, Direction.North) == ActionError.None) return p;
                     }
             return null;
         }
@@ -1156,7 +1156,7 @@ namespace Torteza.Dev
                 for (var dx = -5; dx <= 5; dx++)
                 {
                     var p = new GridPos(start.X + dx, start.Z + dz);
-                    if (w.CanPlace("launch_pad", p, Direction.South) != ActionError.Ok) continue;
+                    if (w.CanPlace("launch_pad", p, Direction.South) != ActionError.None) continue;
                     var gap = reserved.Count == 0 ? 99 : reserved.Min(r => r.ManhattanDistance(p));
                     if (gap > bestGap) { best = p; bestGap = gap; }
                 }
@@ -1174,7 +1174,7 @@ namespace Torteza.Dev
                     if (w.Map.GetTile(anchor).Terrain != Terrain.Water) continue;
                     foreach (var wdir in Enum.GetValues<Direction>())
                     {
-                        if (w.CanPlace("water_wheel", anchor, wdir) != ActionError.Ok) continue;
+                        if (w.CanPlace("water_wheel", anchor, wdir) != ActionError.None) continue;
                         var (width, length) = Footprint.Size(wheelDef, wdir);
                         foreach (var (portPos, portDir) in KineticSystem.Ports(
                                      new Building(0, "water_wheel", Footprint.Origin(anchor, width, length), wdir, width, length), wheelDef))
@@ -1184,7 +1184,7 @@ namespace Torteza.Dev
                             var tile = w.Map.GetTile(saw);
                             var sawOk = tile.IsSolidGround && tile.Feature == Feature.None && !w.Buildings.IsOccupied(saw)
                                         && tile.Terrain != Terrain.Water && w.Player.CanReach(saw);
-                            if (sawOk && w.CanPlace("shaft", shaft, portDir) == ActionError.Ok)
+                            if (sawOk && w.CanPlace("shaft", shaft, portDir) == ActionError.None)
                                 return new WheelLayout(anchor, wdir, shaft, saw, portDir);
                         }
                     }

@@ -13,43 +13,43 @@ namespace Torteza.UI
     {
         public static string Error(ActionError e) => e switch
         {
-            ActionError.NotReachable => "Fora de alcance: chegue mais perto",
-            ActionError.Locked => "Ainda não liberado",
+            ActionError.OutOfReach => "Fora de alcance: chegue mais perto",
+            ActionError.NotUnlocked => "Ainda não liberado",
             ActionError.MissingItems => "Faltam itens",
-            ActionError.NothingToCollect => "Nada para coletar aqui",
-            ActionError.OccupiedByMachine => "Já tem uma máquina aqui",
-            ActionError.OccupiedByNatural => "Bloqueado por árvore, rocha ou lago",
-            ActionError.MustBePlacedInWater => "Precisa ficar no rio",
-            ActionError.MustBePlacedOnShore => "Precisa ficar na beira d'água (encostada no rio ou lago)",
-            ActionError.MustBePlacedOnLand => "Não pode ficar no rio",
-            ActionError.NoMachineAtTile => "Nenhuma máquina aqui",
-            ActionError.NoNeedForItem => "Isso não é usado aqui (ou já foi entregue o suficiente)",
-            ActionError.OutputFull => "A máquina está cheia",
-            ActionError.NothingInOutput => "Nada para retirar",
-            ActionError.RequiresWorkbench => "Precisa estar perto de uma bancada (construa uma com B)",
-            ActionError.PlantNotMature => "A árvore ainda está crescendo",
+            ActionError.NothingToHarvest => "Nada para coletar aqui",
+            ActionError.Occupied => "Já tem uma máquina aqui",
+            ActionError.Blocked => "Bloqueado por árvore, rocha ou lago",
+            ActionError.NeedsRiver => "Precisa ficar no rio",
+            ActionError.NeedsShore => "Precisa ficar na beira d'água (encostada no rio ou lago)",
+            ActionError.NeedsLand => "Não pode ficar no rio",
+            ActionError.NoBuilding => "Nenhuma máquina aqui",
+            ActionError.NotAccepted => "Isso não é usado aqui (ou já foi entregue o suficiente)",
+            ActionError.MachineFull => "A máquina está cheia",
+            ActionError.NothingToTake => "Nada para retirar",
+            ActionError.NeedsWorkbench => "Precisa estar perto de uma bancada (construa uma com B)",
+            ActionError.NotGrown => "A árvore ainda está crescendo",
             ActionError.NotPlantable => "Isso não se planta",
-            ActionError.WrongGround => "Só dá para plantar em grama ou lama",
-            ActionError.NoPlantHere => "Nenhuma planta aqui",
-            ActionError.PlantAlreadyMature => "Já está adulta",
-            ActionError.OnlyOneLaunchpad => "Só pode haver uma plataforma de lançamento",
+            ActionError.BadSoil => "Só dá para plantar em grama ou lama",
+            ActionError.NothingToFertilize => "Nenhuma planta aqui",
+            ActionError.AlreadyGrown => "Já está adulta",
+            ActionError.Unique => "Só pode haver uma plataforma de lançamento",
             ActionError.NotReady => "Ainda faltam peças para lançar",
-            ActionError.WrongWater => "Alga só se planta no leito de lago ou rio",
+            ActionError.NeedsWater => "Alga só se planta no leito de lago ou rio",
             _ => "Ação inválida"
         };
 
         public static string Status(MachineStatus s) => s switch
         {
-            MachineStatus.NeedsRecipe => "Escolha o que produzir",
+            MachineStatus.NoRecipe => "Escolha o que produzir",
             MachineStatus.Working => "Trabalhando",
-            MachineStatus.IdleInput => "Parada: coloque itens (à mão ou por esteira)",
-            MachineStatus.BlockedOutput => "Saída cheia: retire os produtos ou ligue uma esteira de saída",
+            MachineStatus.Idle => "Parada: coloque itens (à mão ou por esteira)",
+            MachineStatus.OutputFull => "Saída cheia: retire os produtos ou ligue uma esteira de saída",
             MachineStatus.NoPower => "Sem força: ligue a uma roda d'água com eixos",
             MachineStatus.Overloaded => "SOBRECARGA: a rede inteira parou",
             MachineStatus.NoFuel => "Sem combustível: ponha tronco, serragem ou carvão",
             MachineStatus.NothingToPlant => "Nada para plantar: a área está cheia",
-            MachineStatus.Cooldown => "Esperando algo crescer na área",
-            MachineStatus.NoResource => "Sem veio por perto: construa encostada num veio de rocha ou carvão",
+            MachineStatus.NothingToHarvest => "Esperando algo crescer na área",
+            MachineStatus.NoVein => "Sem veio por perto: construa encostada num veio de rocha ou carvão",
             _ => s.ToString()
         };
 
@@ -61,7 +61,7 @@ namespace Torteza.UI
             {
                 return "Minera os veios de rocha e carvão encostados nela (nunca se esgotam). A pedra e o carvão saem pelas esteiras viradas para fora dela (pedra → britador → peneira → lavadora → fornalha).";
             }
-            if (farm.Kind != FarmKind.Planter)
+            if (farm.Kind != FarmKind.Plant)
             {
                 return $"Corta árvores adultas e colhe alga crescida numa área de {side}×{side} em volta. " +
                        "Os produtos saem pelas esteiras viradas para fora dela (folhas → viveiro → mudas → plantador fecha o ciclo).";
@@ -96,7 +96,7 @@ namespace Torteza.UI
         {
             var stage = world.PlantStage(tile);
             if (stage == null) return "";
-            if (stage == GrowthStage.Adult)
+            if (stage == GrowthStage.Mature)
             {
                 return me.CanReach(tile)
                     ? "Árvore plantada · segure o botão esquerdo para cortar"
@@ -140,7 +140,7 @@ namespace Torteza.UI
             if (m.Kinetic == KineticRole.Consumer) lines.Add($"Precisa de força: consome {m.Load:0} da rede");
             if (m.BurnsFuel) lines.Add($"Funciona com combustível (não usa a rede de força)");
             if (m.IsBelt) lines.Add("Velocidade: " + BeltRate(m));
-            if (m.Placement == Placement.Water) lines.Add("Só no rio");
+            if (m.Placement == Placement.River) lines.Add("Só no rio");
             if (m.Placement == Placement.Shore) lines.Add("Só na beira d'água");
             if (m.Footprint is [var fw, var fh] && (fw > 1 || fh > 1)) lines.Add($"Tamanho: {fw}×{fh}");
             var outputs = data.Recipes.Values.Where(r => r.Machine == m.Id).Select(r => Stacks(data, r.Outputs)).ToList();
@@ -152,7 +152,7 @@ namespace Torteza.UI
 
         public static string Goal(GameData data, ChapterGoal g, int progress)
         {
-            return g.Kind == GoalKind.BuildMachine
+            return g.Kind == GoalKind.Place
                 ? $"Construir {ItemName(data, g.Item)}: {System.Math.Min(progress, g.Count)}/{g.Count}"
                 : $"Entregar {ItemName(data, g.Item)}: {System.Math.Min(progress, g.Count)}/{g.Count}";
         }

@@ -13,12 +13,20 @@ namespace Torteza.UI
         /// <summary>Hotbar metadata key for slots, so the full-screen inventory view can also start drags.</summary>
         public const string HotbarMeta = "hotbar_id";
 
-        public static Button Button(string text, Action onPressed, bool expand = false, bool primary = false)
+        /// <param name="center">Shrinks the button to its text, centred in its row.</param>
+        /// <param name="kit">The kit's own size (height and font); false leaves the theme's.</param>
+        public static Button Button(string text, Action onPressed, bool expand = false, bool primary = false,
+                                    bool center = false, bool kit = true)
         {
-            var b = new Button { Text = text, CustomMinimumSize = new Vector2(0, ButtonHeight) };
-            b.AddThemeFontSizeOverride("font_size", 18);
+            var b = new Button { Text = text };
+            if (kit)
+            {
+                b.CustomMinimumSize = new Vector2(0, ButtonHeight);
+                b.AddThemeFontSizeOverride("font_size", 18);
+            }
             if (primary) b.ThemeTypeVariation = "PrimaryButton";
             if (expand) b.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
+            if (center) b.SizeFlagsHorizontal = Control.SizeFlags.ShrinkCenter;
             b.Pressed += onPressed;
             return b;
         }

@@ -206,6 +206,41 @@ public partial class WorldRenderer : Node3D
 
     private static int Dist(ChunkPos a, ChunkPos b) => Mathf.Max(Mathf.Abs(a.X - b.X), Mathf.Abs(a.Z - b.Z));
 
+    /// <summary>One chunk's node, named Chunk_X_Z and placed at its origin: the land, the water over it,
+    /// its trees, veins and seaweed as props (seaweed tracked for regrowth), and the decorations.</summary>
+    private Node3D BuildChunk(Chunk chunk)
+    {
+        var area = new Area(_host.World.Map, _host.World.Buildings, chunk);
+        var root = new Node3D { Name = $"Chunk_{chunk.Pos.X}_{chunk.Pos.Z}", Position = new Vector3(area.Origin.X, 0, area.Origin.Z) };
+        AddChild(root);
+        root.AddChild(new MeshInstance3D { Name = "Land", Mesh = BuildTerrainMesh(area), MaterialOverride = _terrainMaterial });
+        if (BuildWaterMesh(area) is { } water)
+            root.AddChild(new MeshInstance3D { Name = "Water", Mesh = water, MaterialOverride = _terrainMaterial, CastShadow = GeometryInstance3D.ShadowCastingSetting.Off });
+
+        var props = new Dictionary<(string Model, string Name), List<GridPos>>();
+        for (var lz = 0; lz < 32; lz++)
+            for (var lx = 0; lx < 32; lx++)
+            {
+                var tile = area[lx, lz];
+                (string Model, string Name) prop = tile.Feature switch
+                {
+                    Feature.Tree => (ModelLibrary.TreeModel(tile.Biome, area.Origin.X + lx, area.Origin.Z + lz), "Trees"),
+                    Feature.RockVein => ("rock_vein", "Rocks"),
+                    Feature.CoalVein => ("coal_vein", "Coal"),
+                    Feature.Seaweed => ("seaweed", "Seaweed"),
+                    _ => default,
+                };
+                if (prop.Model == null) continue;
+                if (!props.TryGetValue(prop, out var tiles)) props[prop] = tiles = new List<GridPos>();
+                tiles.Add(new GridPos(lx, lz));
+            }
+        foreach (var ((model, name), tiles) in props)
+            AddProps(root, area, tiles, model, name == "Trees" ? "Trees_" + model : name, name == "Seaweed" ? chunk.Pos : null);
+
+        AddDecorations(root, area);
+        return root;
+    }
+
     private void AddProps(Node3D root, Area area, List<GridPos> tiles, string modelId, string name, ChunkPos? track)
     {
         if (tiles.Count == 0) return;
@@ -254,7 +289,7 @@ public partial class WorldRenderer : Node3D
     /// <summary>The slope bed of a tile, from its centre.</summary>
     private static float BedOf(Tile t) => t.Terrain switch
     {
-        Terrain.DeepLake => LakeBed,
+        Terrain.Water => LakeBed,
         Terrain.River => RiverBed,
         _ => 0f,
     };
@@ -447,7 +482,7 @@ public partial class WorldRenderer : Node3D
                     }
                     if (model == null) continue;
 
-                    var trees = tile.Feature is Feature.Seaweed or Feature.SeaweedBed;
+                    var trees = tile.Feature is Feature.Seaweed;
                     if (trees && model != "deco_grass") continue;
 
                     var salt = 1 + which * 7;
@@ -456,8 +491,8 @@ public partial class WorldRenderer : Node3D
 
                     var scaleVar = Variation(z + 17 * salt, x - 5, 0.8f, 1.25f) * (model == "deco_grass" ? 1.3f : 1f);
                     var yaw = Variation(x + 91 * salt, z + 13, 0f, Mathf.Tau);
-                    var bed = tile.Terrain == Terrain.DeepLake ? -0.07f : area.HeightAt(lx + variation.X, lz + variation.Y);
-                    if (tile.Terrain != Terrain.DeepLake && bed < -0.06f) continue;
+                    var bed = tile.Terrain == Terrain.Water ? -0.07f : area.HeightAt(lx + variation.X, lz + variation.Y);
+                    if (tile.Terrain != Terrain.Water && bed < -0.06f) continue;
 
                     var basis = new Basis(Vector3.Up, yaw).Scaled(new Vector3(scaleVar, scaleVar, scaleVar));
                     var transform = new Transform3D(basis, new Vector3(lx + variation.X, bed, lz + variation.Y));
@@ -559,7 +594,7 @@ public partial class WorldRenderer : Node3D
 
         public bool IsShore(int x, int z) => this[x, z].IsSolidGround && AnyNeighbor(x, z, t => !t.IsSolidGround);
 
-        public bool IsNearLand(int x, int z) => this[x, z].Terrain is Terrain.DeepLake && AnyNeighbor(x, z, t => t.IsSolidGround);
+        public bool IsNearLand(int x, int z) => this[x, z].Terrain is Terrain.Water && AnyNeighbor(x, z, t => t.IsSolidGround);
 
         private bool AnyNeighbor(int x, int z, Func<Tile, bool> test)
         {
@@ -599,7 +634,7 @@ public partial class WorldRenderer : Node3D
 
             var color = TerrainPalette.Ground(tile);
             color = color.Lightened(WorldRenderer.Variation(Origin.X + x, Origin.Z + z, -0.025f, 0.025f));
-            if (tile.Terrain is Terrain.Land or Terrain.Forest && IsShore(x, z))
+            if (tile.Terrain is Terrain.Grass && IsShore(x, z))
                 color = color.Lerp(WorldRenderer.ShoreSand, 0.45f);
             return TrodLevel(x, z) switch
             {

@@ -11,8 +11,8 @@ public static class TerrainPalette
 {
     public static Color Ground(Tile t) => t.Terrain switch
     {
-        Terrain.Depths => new Color("3f7fb5"),
-        Terrain.Shore => new Color("5a9fd4"),
+        Terrain.Water => new Color("3f7fb5"),
+        Terrain.River => new Color("5a9fd4"),
         Terrain.Sand => t.Biome == Biome.Desert ? new Color("dcc086") : new Color("d6c495"),
         Terrain.Mud => new Color("67704a"),
         Terrain.Rock => new Color("8f8a80"),

@@ -62,21 +62,21 @@ public static class Decorations
     /// </summary>
     public static Option[] For(Tile t, bool shore, bool nearLand)
     {
-        if (t.Terrain == Terrain.Lake) return nearLand ? LakeEdge : None;
-        if (t.Terrain == Terrain.Ocean) return None;
-        if (shore && t.Terrain is Terrain.Flat or Terrain.Swamp) return Shore;
+        if (t.Terrain == Terrain.Water) return nearLand ? LakeEdge : None;
+        if (t.Terrain == Terrain.River) return None;
+        if (shore && t.Terrain is Terrain.Grass or Terrain.Mud) return Shore;
         return t.Terrain switch
         {
-            Terrain.Beach => t.Biome == Biome.Desert ? Desert : Beach,
-            Terrain.Swamp => Swamp,
-            Terrain.Hill => Rocky,
-            Terrain.Peak => Snowy,
+            Terrain.Sand => t.Biome == Biome.Desert ? Desert : Beach,
+            Terrain.Mud => Swamp,
+            Terrain.Rock => Rocky,
+            Terrain.Snow => Snowy,
             _ => t.Biome switch
             {
                 Biome.Forest => Forest,
                 Biome.Taiga => Taiga,
                 Biome.Swamp => Swamp,
-                Biome.Rocky => Rocky,
+                Biome.Mountains => Rocky,
                 _ => Plains,
             },
         };
@@ -85,15 +85,15 @@ public static class Decorations
     /// <summary>Ground mood tint.</summary>
     public static Color Tint(Tile t) => t.Terrain switch
     {
-        Terrain.Swamp => new Color(0.86f, 0.86f, 0.60f),
-        Terrain.Beach => new Color(0.98f, 0.94f, 0.68f),
-        Terrain.Hill or Terrain.Peak => new Color(0.86f, 0.90f, 0.80f),
+        Terrain.Mud => new Color(0.86f, 0.86f, 0.60f),
+        Terrain.Sand => new Color(0.98f, 0.94f, 0.68f),
+        Terrain.Rock or Terrain.Snow => new Color(0.86f, 0.90f, 0.80f),
         _ => t.Biome switch
         {
             Biome.Forest => new Color(0.80f, 0.92f, 0.76f),
             Biome.Taiga => new Color(0.70f, 0.86f, 0.84f),
             Biome.Swamp => new Color(0.86f, 0.86f, 0.60f),
-            Biome.Rocky => new Color(0.86f, 0.90f, 0.80f),
+            Biome.Mountains => new Color(0.86f, 0.90f, 0.80f),
             _ => new Color(1f, 1f, 0.90f),
         },
     };

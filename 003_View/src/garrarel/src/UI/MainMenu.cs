@@ -229,8 +229,8 @@ public partial class MainMenu : Control
         _netStatus.Text = client.State switch
         {
             LockstepClient.ClientState.Connecting => "Conectando…",
-            LockstepClient.ClientState.Handshake => "Conectado. Recebendo o mundo…",
-            LockstepClient.ClientState.Joining => "Entrando no mundo…",
+            LockstepClient.ClientState.Joining => "Conectado. Recebendo o mundo…",
+            LockstepClient.ClientState.Playing => "Entrando no mundo…",
             _ => _netStatus.Text,
         };
     }
