@@ -96,4 +96,16 @@ public class NetTests
         Assert.Null(CommandCodec.Read(r, allowSystem: true));
         Assert.False(CommandCodec.IsPlayerCommand(new LeaveCommand(2)));
     }
+
+    [Fact]
+    public void AddressesAndNamesAreReadAsTheMenuTypesThem()
+    {
+        Assert.Equal(("127.0.0.1", Protocol.DefaultPort), LockstepClient.ParseAddress(" 127.0.0.1 "));
+        Assert.Equal(("127.0.0.1", 24699), LockstepClient.ParseAddress("127.0.0.1:24699"));
+        Assert.Equal(("::1", 24699), LockstepClient.ParseAddress("[::1]:24699"));
+        Assert.Equal(("::1", Protocol.DefaultPort), LockstepClient.ParseAddress("::1"));
+        Assert.Equal("Bia", Protocol.CleanName("  B\nia "));
+        Assert.Equal("Lenhador", Protocol.CleanName(" \t "));
+        Assert.Equal(Protocol.MaxNameLength, Protocol.CleanName(new string('x', 40)).Length);
+    }
 }

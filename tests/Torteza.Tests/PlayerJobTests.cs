@@ -125,6 +125,28 @@ public class PlayerJobTests
     }
 
     [Fact]
+    public void PlacementRulesRefuseTheWrongGround()
+    {
+        var w = NewWorld();
+        ReachChapter(w, 2);
+        w.Inventory.Add("plank", 100);
+        w.Inventory.Add("log", 20);
+        w.Inventory.Add("stone", 40);
+        w.Inventory.Add("wooden_gear", 10);
+        var land = Find(w, t => Open(w, t) && Open(w, t + new GridPos(0, 1)) && Placeable(w, "saw", t, Direction.South));
+        Assert.Equal(ActionError.NeedsRiver, w.CanPlace("water_wheel", land, Direction.South));
+        Assert.Equal(ActionError.Unique, w.CanPlace("launch_pad", land, Direction.South));
+        var river = Find(w, t => w.Map.GetTile(t) is { Terrain: Terrain.River, Feature: Feature.None } && !w.Buildings.IsOccupied(t));
+        StandAt(w, river);
+        Assert.Equal(ActionError.NeedsLand, w.CanPlace("saw", river, Direction.South));
+        bool Wet(GridPos t) => !w.Map.GetTile(t).IsSolidGround;
+        var dry = Find(w, t => Placeable(w, "saw", t, Direction.South) && Enumerable.Range(-2, 5).All(d => !Wet(t + new GridPos(d, 0)) && !Wet(t + new GridPos(0, d))));
+        Assert.Equal(ActionError.NeedsShore, w.CanPlace("washer", dry, Direction.South));
+        var shore = Find(w, t => Placeable(w, "saw", t, Direction.South) && Wet(t + new GridPos(1, 0)));
+        Assert.Equal(ActionError.None, w.CanPlace("washer", shore, Direction.South));
+    }
+
+    [Fact]
     public void DepotStockPaysWhatTheBagLacks()
     {
         var w = NewWorld();
@@ -258,6 +280,11 @@ public class PlayerJobTests
         Run(w, 10);
         Run(back, 10);
         Assert.Equal(StateHash.Of(w), StateHash.Of(back));
+
+        var beforeCoop = new SaveData { Seed = w.Seed, PlayerX = 3.5, PlayerZ = 4.5, Inventory = new() { ["log"] = 2, ["workbench"] = 1 } };
+        var old = World.Restore(Shipped.Data, SaveSerializer.FromJson(SaveSerializer.ToJson(beforeCoop)));
+        Assert.Equal((3.5, 4.5, true), (old.Player.X, old.Player.Z, old.Host.Online));
+        Assert.Equal(8, old.Inventory.Count("log"));
 
         var newer = json.Replace($"\"version\": {SaveSerializer.CurrentVersion}", $"\"version\": {SaveSerializer.CurrentVersion + 1}");
         Assert.Throws<SaveFormatException>(() => SaveSerializer.FromJson(newer));
