@@ -943,7 +943,7 @@ namespace Torteza.Dev
             host.Speed = 20;
             await Seconds(1.2);
             host.Speed = 1;
-            var semeadas = area.Count(t => world.Map.GetTile(t).Feature == Feature.Tree);
+            var semeadas = area.Count(t => world.Map.GetTile(t).Feature == Feature.Plant);
             var algas = area.Count(t => world.Map.GetTile(t).Feature == Feature.Seaweed && world.Regrowth.ContainsKey(t));
             Check(semeadas >= 3, $"plantador planta as mudas em volta ({semeadas})");
             Check(free == 0 || algas >= 1, $"plantador semeia alga na água ({algas} de {Math.Min(free, 3)})");
@@ -1036,7 +1036,7 @@ namespace Torteza.Dev
             // a lavadora só funciona perto da água
             var away = world.Player.Tile;
             var washerError = world.CanPlace("washer", away, Direction.South);
-            Check(washerError is ActionError.OutOfReach or ActionError.Occupied or ActionError.NeedsWater, "lavadora só na beira d'água");
+            Check(washerError is ActionError.OutOfReach or ActionError.Occupied or ActionError.NeedsShore, "lavadora só na beira d'água");
 
             world.Player.Teleport(before.Item1, before.Item2);
             await Frames(2);
@@ -1074,7 +1074,7 @@ namespace Torteza.Dev
                     {
                         if (Math.Max(Math.Abs(dx), Math.Abs(dz)) != ring) continue;
                         var anchor = new GridPos(spawn.X + dx, spawn.Z + dz);
-                        if (w.Map.GetTile(anchor).Terrain != Terrain.Water) continue;
+                        if (w.Map.GetTile(anchor).Terrain != Terrain.River) continue;
                         w.Player.Teleport(anchor.X + 0.5, anchor.Z + 0.5);
                         foreach (var wdir in Enum.GetValues<Direction>())
                         {
@@ -1171,7 +1171,7 @@ namespace Torteza.Dev
                 for (var dx = -4; dx <= 4; dx++)
                 {
                     var anchor = new GridPos(spawn.X + dx, spawn.Z + dz);
-                    if (w.Map.GetTile(anchor).Terrain != Terrain.Water) continue;
+                    if (w.Map.GetTile(anchor).Terrain != Terrain.River) continue;
                     foreach (var wdir in Enum.GetValues<Direction>())
                     {
                         if (w.CanPlace("water_wheel", anchor, wdir) != ActionError.None) continue;
