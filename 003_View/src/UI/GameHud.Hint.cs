@@ -1,5 +1,3 @@
-using Torteza.Sim.Core;
-
 namespace Torteza.UI;
 
 public partial class GameHud
