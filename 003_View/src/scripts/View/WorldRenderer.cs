@@ -248,9 +248,16 @@ public partial class WorldRenderer : Node3D
         // Tracked props sway gently; everything else stays still.
         var mesh = track == null ? ModelLibrary.StaticMesh(modelId)
                                  : ModelLibrary.SwayMesh(modelId, 0.06f);
-        if (mesh == null) return;
+        // Without a model, trees and veins fall back to coloured boxes.
+        var box = mesh != null ? null : area[tiles[0].X, tiles[0].Z].Feature switch
+        {
+            Feature.Tree => _treeMesh,
+            Feature.RockVein or Feature.CoalVein => _rockMesh,
+            _ => null,
+        };
+        if (mesh == null && box == null) return;
 
-        var mm = NewMultiMesh(mesh, tiles.Count, useColors: false);
+        var mm = box != null ? NewMultiMesh(box, tiles.Count) : NewMultiMesh(mesh!, tiles.Count, useColors: false);
         if (track != null && !_treesByChunk.ContainsKey(track.Value))
             _treesByChunk[track.Value] = new List<GridPos>();
 
@@ -263,8 +270,10 @@ public partial class WorldRenderer : Node3D
             // Varied yaw and size keep runs of identical trees from reading as one repeated shape.
             var size = Variation(x + 7, z - 3, 0.85f, 1.15f);
             var transform = new Transform3D(new Basis(Vector3.Up, Variation(z, x, 0f, Mathf.Tau)).Scaled(new Vector3(size, size, size)),
-                new Vector3(t.X + 0.5f, area.HeightAt(t.X + 0.5f, t.Z + 0.5f), t.Z + 0.5f));
+                new Vector3(t.X + 0.5f, area.HeightAt(t.X + 0.5f, t.Z + 0.5f) + (box != null ? box.Size.Y / 2 * size : 0f), t.Z + 0.5f));
             mm.SetInstanceTransform(i, transform);
+            if (box != null)
+                mm.SetInstanceColor(i, box == _treeMesh ? TerrainPalette.Tree(area[t.X, t.Z].Biome) : TerrainPalette.RockVein);
             if (track != null)
             {
                 var pos = new GridPos(x, z);
