@@ -12,7 +12,7 @@ public partial class GameHud
 		_staminaBar.Visible = body.IsSprinting || body.Stamina < body.MaxStamina;
 		_staminaBar.Value = body.Stamina / body.MaxStamina;
 
-		if (_interaction.SelectedItemId is { } held && Data.Items.TryGetValue(held, out var item))
+		if (_interaction.SelectedItemId is { } held && _interaction.IsGardenItem(held) && Data.Items.TryGetValue(held, out var item))
 			_hint.Text = $"{item.Name}: clique no chão para {(item.IsPlantable ? "plantar" : "adubar")} · Esc: guardar";
 		else
 			_hint.Text = _interaction.HoverTile is { } tile ? Texts.PlantInfo(_host.World, tile, body) : "";
