@@ -185,9 +185,11 @@ public class PlayerJobTests
         var w = NewWorld();
         w.Inventory.Add("sapling", 2);
         w.Inventory.Add("compost", 4);
+        w.Inventory.Add("seaweed", 1);
         var spot = Find(w, t => Open(w, t));
         var other = Find(w, t => Open(w, t) && t != spot);
         StandAt(w, spot);
+        Assert.Equal(ActionError.NeedsWater, Error(w, new PlantCommand(spot, "seaweed")));
         Do(w, new PlantCommand(spot, "sapling"));
         Assert.Equal(Feature.Plant, w.Map.GetTile(spot).Feature);
         Assert.Equal(GrowthStage.Sapling, w.PlantStage(spot));

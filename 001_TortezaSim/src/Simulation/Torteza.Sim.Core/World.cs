@@ -516,7 +516,7 @@ public sealed partial class World
         var okSoil = item.Sow is { }
             ? here.Terrain is Terrain.Water or Terrain.River
             : here.Terrain is Terrain.Grass or Terrain.Mud;
-        return okSoil ? ActionError.None : ActionError.BadSoil;
+        return okSoil ? ActionError.None : item.Sow is { } ? ActionError.NeedsWater : ActionError.BadSoil;
     }
 
     public ActionError CanFertilize(GridPos tile, string itemId, PlayerState by = null)
