@@ -513,10 +513,9 @@ public sealed partial class World
         var here = Map.GetTile(tile);
         if (Buildings.IsOccupied(tile)) return ActionError.Occupied;
         if (here.Feature != Feature.None) return ActionError.Blocked;
-        var okSoil = item.Sow is { }
-            ? here.Terrain is Terrain.Water or Terrain.River
-            : here.Terrain is Terrain.Grass or Terrain.Mud;
-        return okSoil ? ActionError.None : item.Sow is { } ? ActionError.NeedsWater : ActionError.BadSoil;
+        if (item.Sow is { })
+            return here.Terrain is Terrain.Water or Terrain.River ? ActionError.None : ActionError.NeedsWater;
+        return here.Terrain is Terrain.Grass or Terrain.Mud ? ActionError.None : ActionError.BadSoil;
     }
 
     public ActionError CanFertilize(GridPos tile, string itemId, PlayerState by = null)
