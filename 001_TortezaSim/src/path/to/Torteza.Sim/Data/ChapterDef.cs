@@ -18,7 +18,7 @@ public sealed record ChapterDef
     /// <summary>Item that completes the chapter and lets the player advance.</summary>
     public required string KeyItem { get; init; }
 
-    /// <summary>Items made available to the player when this chapter completes.</summary>
+    /// <summary>Items made available to the player from the start of this chapter on.</summary>
     public string[] Unlocks { get; init; } = [];
 
     /// <summary>The objectives, checked in order.</summary>
