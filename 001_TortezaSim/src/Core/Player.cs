@@ -130,7 +130,7 @@ public sealed class Player
         UpdateStamina(moving);
         if (!moving) return;
 
-        double step = Speed * map.GetTile(Tile).SpeedFactor * 0.05 * (IsSprinting ? SprintMultiplier : 1.0);
+        double step = Speed * map.GetTile(Tile).SpeedFactor * SimClock.SecondsPerTick * (IsSprinting ? SprintMultiplier : 1.0);
 
         double nextX = X + _inputX * step;
         if (CanStandAt(map, nextX, Z)) X = nextX;
@@ -150,7 +150,7 @@ public sealed class Player
 
         if (IsSprinting)
         {
-            Stamina = Math.Max(0.0, Stamina - 1.0);
+            Stamina = Math.Max(0.0, Stamina - StaminaDrainPerSecond * SimClock.SecondsPerTick);
             _ticksSinceSprint = 0;
             if (Stamina <= 0) Exhausted = true;
         }
@@ -159,7 +159,7 @@ public sealed class Player
             _ticksSinceSprint++;
             double delaySeconds = _ticksSinceSprint * SimClock.SecondsPerTick;
             if (delaySeconds >= StaminaRegenDelaySeconds)
-                Stamina = Math.Min(MaxStamina, Stamina + 0.75);
+                Stamina = Math.Min(MaxStamina, Stamina + StaminaRegenPerSecond * SimClock.SecondsPerTick);
         }
     }
 
@@ -192,7 +192,7 @@ public sealed class Player
         Exhausted = b.Exhausted;
         IsSprinting = b.IsSprinting;
         HarvestTarget = b.HarvestX is { } hx && b.HarvestZ is { } hz
-            ? new GridPos(hx, hz) : (GridPos?)null;
+            ? new GridPos(hx, hz) : null;
         HarvestProgress = HarvestTarget == null ? 0 : b.HarvestProgress;
         HarvestDuration = HarvestTarget == null ? 0 : b.HarvestDuration;
     }

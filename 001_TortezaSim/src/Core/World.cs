@@ -28,7 +28,7 @@ public sealed partial class World
     public Plants Plants { get; } = new();
     private PlayerState _actor;
 
-    // Co-op: each player owns a body, a bag, a crafting queue and alarm slots. Player 1 is the
+    // Co-op: each player owns a body, a bag, a crafting queue and hotbars. Player 1 is the
     // host and is here from the start; guests join and leave by key. Machines, belts, plants and
     // the tile changes are shared - you build in the same world. Iteration stays in id order.
     private readonly List<(int PlayerId, Command)> _pending = [];
@@ -44,7 +44,7 @@ public sealed partial class World
         Kinetics = new KineticSystem(this);
         Machines = new MachineSystem(this);
         Belts = new BeltSystem(this);
-        NewPlayer(1, "", "");
+        NewPlayer(PlayerState.HostId, "", "");
     }
 
     private int _nextPlayerId = 2;
@@ -77,7 +77,7 @@ public sealed partial class World
     public PlayerState PlayerByKey(string key) => key.Length == 0 ? null : _players.Values.FirstOrDefault(p => p.Key == key);
 
     /// <summary>The host is always player 1, even when offline - there's just nobody to serve.</summary>
-    public PlayerState Host => _players[1];
+    public PlayerState Host => _players[PlayerState.HostId];
     /// <summary>The host's view of the world - UI, capture and the singleplayer path read these.</summary>
     public Player Player => Host.Body;
     public Inventory Inventory => Host.Inventory;
@@ -100,7 +100,7 @@ public sealed partial class World
 
     /// <summary>Inputs run when ticked. Ordering is preserved, so replay is deterministic.</summary>
     /// <remarks>Server-side only: the command carries no player, and lands on the host.</remarks>
-    public void Submit(Command command, int playerId = 1) => _pending.Add((playerId, command));
+    public void Submit(Command command, int playerId = PlayerState.HostId) => _pending.Add((playerId, command));
 
     /// <summary>What happened, for the client to apply to its nodes.</summary>
     public IReadOnlyList<SimEvent> DrainEvents()
@@ -141,7 +141,7 @@ public sealed partial class World
 
     private void Apply(int playerId, Command command)
     {
-        if (playerId == 0) // server's own events - never through the wire
+        if (playerId == PlayerState.SystemId) // server's own events - never through the wire
         {
             switch (command)
             {
@@ -343,7 +343,7 @@ public sealed partial class World
 
         var slot = Machines.InputTarget(building, machine, cmd.Item);
         if (slot == null) return ActionError.NotAccepted;
-        var room = 64 - slot.GetValueOrDefault(cmd.Item);
+        var room = MachineState.MaxStack - slot.GetValueOrDefault(cmd.Item);
         var moved = Math.Min(Math.Min(cmd.Count, room), Me.Inventory.Count(cmd.Item));
         if (room <= 0) return ActionError.MachineFull;
         if (moved <= 0) return ActionError.MissingItems;
@@ -375,9 +375,9 @@ public sealed partial class World
     {
         if (Buildings.At(cmd.Tile) is not { } building || !Data.Machines[building.MachineId].Smart) return ActionError.NoBuilding;
         if (!building.Tiles.Any(Me.Body.CanReach)) return ActionError.OutOfReach;
-        if (cmd.Slot is < 0 or >= 3) return ActionError.UnknownId;
+        if (cmd.Slot is < 0 or >= BeltFilter.Slots) return ActionError.UnknownId;
         var splitter = Data.Machines[building.MachineId].BeltKind == BeltKind.Splitter;
-        var ok = cmd.Filter is "" or "#none" || (cmd.Filter == "#overflow" && splitter) || (Data.Items.ContainsKey(cmd.Filter) && !Data.Machines.ContainsKey(cmd.Filter));
+        var ok = cmd.Filter is BeltFilter.Any or BeltFilter.None || (cmd.Filter == BeltFilter.Overflow && splitter) || (Data.Items.ContainsKey(cmd.Filter) && !Data.Machines.ContainsKey(cmd.Filter));
         if (!ok) return ActionError.UnknownId;
         Belts.Ensure(building.Id).FilterSlots[cmd.Slot] = cmd.Filter;
         return ActionError.None;
@@ -609,14 +609,14 @@ public sealed partial class World
     /// harvester both.</summary>
     private ActionError Harvestable(GridPos tile, out RecipeDef recipe)
     {
-        var wall = Map.GetTile(tile).Feature;
-        if (wall == Feature.Plant)
+        var feature = Map.GetTile(tile).Feature;
+        if (feature == Feature.Plant)
         {
             recipe = Data.HarvestRecipe(Feature.Tree);
             if (recipe == null) return ActionError.NothingToHarvest;
             if (PlantStage(tile) is not GrowthStage.Mature) return ActionError.NotGrown;
         }
-        else recipe = Data.HarvestRecipe(wall);
+        else recipe = Data.HarvestRecipe(feature);
         if (recipe == null) return ActionError.NothingToHarvest;
         // Only a tile that was actually cut back holds the clock. A drop regrows there; a crop
         // goes back to sowing - same rule, and the grown thing itself is the feature, so there's no
@@ -687,7 +687,7 @@ public sealed partial class World
     public IEnumerable<MachineDef> BuildableMachines() => Data.Machines.Values.Where(m => Progression.IsUnlocked(m.Id));
 
     public IEnumerable<RecipeDef> CraftableRecipes() => Data.Recipes.Values.Where(r =>
-        r.Machine == "hand" && r.Harvest == null && Progression.IsUnlocked(r.Id));
+        r.Machine == MachineIds.Hand && r.Harvest == null && Progression.IsUnlocked(r.Id));
 
     public ActionError CanPlace(string machineId, GridPos anchor, Direction facing, PlayerState by = null)
     {
@@ -774,7 +774,7 @@ public sealed partial class World
         Online = p.Online,
         Inventory = new Dictionary<string, int>(p.Inventory.Items),
         CraftQueue = p.Crafting.Jobs.Select(j => new CraftJobSave(j.RecipeId, j.Progress)).ToList(),
-        Hotbars = Enumerable.Range(0, 10).Select(i => p.Hotbars.Bar(i).ToList()).ToList(),
+        Hotbars = Enumerable.Range(0, Hotbars.MaxBars).Select(i => p.Hotbars.Bar(i).ToList()).ToList(),
         HotbarsUnlocked = p.Hotbars.Unlocked,
         ActiveHotbar = p.Hotbars.Active,
         Body = p.Body.CaptureBody(),
@@ -786,13 +786,13 @@ public sealed partial class World
         // gets their own fields; everything else is small enough to drop on reload. Belt filters
         // get kept too.
         var save = new BuildingSave(b.MachineId, b.Origin.X, b.Origin.Z, b.Facing) { Id = b.Id };
-        var tended = Belts.StateOf(b.Id) is { } ts && ts.Filters.Any(f => f != "");
-        if (Belts.StateOf(b.Id) is { } belt && ((belt.Items.Count > 0 || belt.Cursor != 0) || tended))
+        var filtered = Belts.StateOf(b.Id) is { } ts && ts.Filters.Any(f => f != BeltFilter.Any);
+        if (Belts.StateOf(b.Id) is { } belt && (belt.Items.Count > 0 || belt.Cursor != 0 || filtered))
             return save with
             {
                 BeltItems = belt.Items.Count > 0 ? belt.Items.Select(i => new BeltItemSave(i.Item, i.Pos)).ToList() : null,
                 BeltCursor = belt.Cursor,
-                BeltFilters = tended ? belt.Filters.ToArray() : null,
+                BeltFilters = filtered ? belt.Filters.ToArray() : null,
             };
         if (Machines.StateOf(b.Id) is not { } m) return save;
         return save with
@@ -820,7 +820,7 @@ public sealed partial class World
         // Saves from before co-op had one player in them - the host's - recreated as such.
         var people = save.Players.Count > 0
             ? save.Players
-            : [new PlayerSave(1, "", "", save.PlayerX, save.PlayerZ)
+            : [new PlayerSave(PlayerState.HostId, "", "", save.PlayerX, save.PlayerZ)
                 {
                     Online = true,
                     Inventory = save.Inventory,
@@ -848,13 +848,13 @@ public sealed partial class World
             var (w, d) = Footprint.Size(def, b.Facing);
             var building = world.Buildings.Add(b.MachineId, new GridPos(b.X, b.Z), b.Facing, w, d, b.Id);
             world.AttachState(building);
-            foreach (var item in b.BeltItems ?? []) if (data.Items.ContainsKey(item.Item)) world.Belts.TryInsert(building.Id, item.Item, Math.Clamp(item.Pos, 0, 240));
+            foreach (var item in b.BeltItems ?? []) if (data.Items.ContainsKey(item.Item)) world.Belts.TryInsert(building.Id, item.Item, Math.Clamp(item.Pos, 0, BeltSystem.Length));
             if (b.BeltCursor != 0 && world.Belts.StateOf(building.Id) is { } belt) belt.Cursor = b.BeltCursor;
             if (b.BeltFilters is { } filters && def.Smart)
             {
                 var ts = world.Belts.Ensure(building.Id);
-                for (var i = 0; i < Math.Min(filters.Length, 3); i++)
-                    ts.FilterSlots[i] = filters[i] is "#none" or "#overflow" || data.Items.ContainsKey(filters[i] ?? "") ? filters[i] : "";
+                for (var i = 0; i < Math.Min(filters.Length, BeltFilter.Slots); i++)
+                    ts.FilterSlots[i] = filters[i] is BeltFilter.None or BeltFilter.Overflow || data.Items.ContainsKey(filters[i] ?? "") ? filters[i] : BeltFilter.Any;
             }
             if (!world.Machines.HasState(b.MachineId)) continue;
             var state = world.Machines.Ensure(building.Id);

@@ -7,7 +7,7 @@ public sealed record ChapterGoal(GoalKind Kind, string Item, int Count = 1);
 /// <summary>Story chapter data from chapters.json: what to do, what's done when, and the team's notes to the player.</summary>
 public sealed record ChapterDef
 {
-    /// <summary>Chapter number, 1-based, unique, completed in ascending order.</summary>
+    /// <summary>Chapter number, from 0, unique, completed in ascending order.</summary>
     public required int Id { get; init; }
 
     public required string Name { get; init; }

@@ -2,17 +2,15 @@ using Torteza.Sim.Core;
 
 namespace Torteza.Sim.Data;
 
-/// <summary>An agrarian machine's auto work floor: each cycle takes one block of
-/// <c>Kind</c> within <c>Radius</c> having grown its crop (<see cref="Crops.Growth.Full"/>).
-/// Tree cycles also require no logs on the ground.</summary>
+/// <summary>A farm machine's work area: each cycle it plants, harvests or mines one tile,
+/// by <c>Kind</c>, within <c>Radius</c> tiles of its footprint.</summary>
 public sealed record FarmDef(FarmKind Kind, int Radius, double Seconds = 1.0);
 
-/// <summary>One step of a machine's sequence: which machine runs (named by
-/// capability class or exact id) and an optional per-cycle item consumption
-/// that must be supplied by the work-floor's own supplier.</summary>
+/// <summary>One step of a recipe's hand sequence: the machine it runs on and an
+/// optional item it consumes.</summary>
 public sealed record SequenceStep(string Machine, ItemStack? Consumes = null);
 
-/// <summary>A machine/reservoir/munition/shaft from <c>logi_compat/sim/catalog.json</c>.</summary>
+/// <summary>A placeable machine from machines.json: crafting station, belt, shaft, farm and so on.</summary>
 public sealed record MachineDef
 {
     public required string Id { get; init; }
@@ -20,51 +18,43 @@ public sealed record MachineDef
     public Planet Planet { get; init; } = Planet.Earth;
     public int[] Footprint { get; init; } = [1, 1];
     public double Capacity { get; init; }
-    /// <summary>RPM-steps impressed on the belts while running (not scaled by rate
-    /// pressure). Negative marks a gate satisfier (needs at least this many).</summary>
+    /// <summary>Power a kinetic consumer draws from its network; a source gives
+    /// <see cref="Capacity"/> instead.</summary>
     public double Load { get; init; }
     public double Rpm { get; init; }
     public Placement Placement { get; init; } = Placement.Land;
     public KineticRole Kinetic { get; init; } = KineticRole.None;
     public ItemStack[] Cost { get; init; } = [];
     public bool Crafting { get; init; }
-    /// <summary>Block-faces/tick for a belt block (>0 means this def is a belt).</summary>
+    /// <summary>Tiles per second for a belt (>0 means this def is a belt).</summary>
     public double BeltSpeed { get; init; }
-    /// <summary>Belt role decoded from its block id (plain, loader, or honey mover).</summary>
+    /// <summary>Belt role: straight, splitter or merger.</summary>
     public BeltKind BeltKind { get; init; } = BeltKind.Straight;
-    /// <summary>Named sequence editor for this training block: each cycle's steps run
-    /// at successive rotational positions around its axis.</summary>
+    /// <summary>A belt with per-side item filters.</summary>
     public bool Smart { get; init; }
     public string Description { get; init; } = "";
-    /// <summary>A honey company (compat pipes): feeds the honey take-off.
-    /// Declarative supply, like the openers — always refilled, safe in cycles.</summary>
+    /// <summary>Takes the chapter's deliveries (the launch pad).</summary>
     public bool Delivery { get; init; }
-    /// <summary>Vessel that absorbs excess belt flow when an accelerator out-feeds
-    /// its consumers (the flexible top) — inventory only, never draws.</summary>
+    /// <summary>A depot: keeps whatever it is given, and hands it back out.</summary>
     public bool Storage { get; init; }
-    /// <summary>Horizontal radius (blocks) within which a company or curator
-    /// fans a specific item to the holders it works on.</summary>
+    /// <summary>Radius (tiles) within which a build can pay from this store.</summary>
     public double SupplyRadius { get; init; }
-    /// <summary>At most one per connected network (the money maker).</summary>
+    /// <summary>At most one in the world.</summary>
     public bool Unique { get; init; }
-    /// <summary>Draws combustion fuel from the network when it runs; without fuel it
-    /// skips and the energy blame goes to combustion (a 103 RPM diesel accelerator).</summary>
+    /// <summary>Burns fuel from its own slot while it runs, needing no network; without fuel
+    /// it waits.</summary>
     public bool BurnsFuel { get; init; }
-    /// <summary>Kind symmetry for upgrade commensurability — set only where the
-    /// floor-3 authority checks a decl.</summary>
+    /// <summary>Upgrade family: a machine replaces another of the same family in place.</summary>
     public string? Family { get; init; }
-    /// <summary>Agrarian work floor (auto-supply + timed output); a named belt
-    /// with this set becomes a work harvester whose cycle lands on its curator.</summary>
+    /// <summary>Farm work (planting, harvesting or mining around it); null for other machines.</summary>
     public FarmDef? Farm { get; init; }
-    /// <summary>Number of named sockets along an axial sequence block's axis. A stack
-    /// larger than 1 makes one duty job lock-step into N consecutive interface blocks.</summary>
+    /// <summary>Mark within its family (Mk1, Mk2, ...).</summary>
     public int Tier { get; init; } = 1;
     /// <summary>Content family, defaulting to this def's own id.</summary>
     public string FamilyId => Family ?? Id;
-    /// <summary>Whether this common block stamp is a belt.</summary>
+    /// <summary>Whether this machine is a belt.</summary>
     public bool IsBelt => BeltSpeed > 0;
 
-    /// <summary>Display color (CSS hex from the catalog; the planner's load
-    /// overlay recolors blocks by it).</summary>
+    /// <summary>Display color, "#rrggbb".</summary>
     public string Color { get; init; } = "#ff00ff";
 }

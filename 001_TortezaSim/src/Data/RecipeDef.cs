@@ -14,7 +14,7 @@ public sealed record RecipeDef
 {
     public required string Id { get; init; }
 
-    /// <summary>Machine item this recipe belongs to, e.g. "machine-drill".</summary>
+    /// <summary>Machine this recipe runs on, e.g. "saw", or "hand".</summary>
     public required string Machine { get; init; }
 
     /// <summary>Planet whose economy the recipe belongs to. Earth means the base economy.</summary>

@@ -5,5 +5,5 @@ using Torteza.Sim.WorldGen;
 
 namespace Torteza.Sim.Growth;
 
-/// <summary>Three-stage lifecycle, shared by trees, plants, and rocks.</summary>
+/// <summary>Three-stage lifecycle of a planted tree.</summary>
 public enum GrowthStage { Sapling, Young, Mature }

@@ -33,7 +33,7 @@ public sealed class BeltSystem
     public BeltState StateOf(int buildingId) => _states.GetValueOrDefault(buildingId);
 
     /// A belt's carry speed: its def's units per second on the 240-unit tile scale.
-    public int SpeedOf(MachineDef belt) => Math.Max(1, (int)Math.Round(belt.BeltSpeed * Length / 20.0));
+    public int SpeedOf(MachineDef belt) => Math.Max(1, (int)Math.Round(belt.BeltSpeed * Length / SimClock.TicksPerSecond));
 
     /// The side a belt takes its items from: the back, or for a plain belt with no feed from behind, the side of
     /// its single side feeder.
@@ -145,9 +145,9 @@ public sealed class BeltSystem
         // Smart split: outputs whose filter is exactly this item first (or the unfiltered ones when no output
         // names it), then the overflow outputs.
         var filters = s.FilterSlots;
-        string main = link.Outs.Any(o => filters[o.Slot] == front.Item) ? front.Item : "";
+        string main = link.Outs.Any(o => filters[o.Slot] == front.Item) ? front.Item : BeltFilter.Any;
         if (TrySplit(beltId, s, link, front, speed, o => filters[o.Slot] == main)) return;
-        TrySplit(beltId, s, link, front, speed, o => filters[o.Slot] == "#overflow");
+        TrySplit(beltId, s, link, front, speed, o => filters[o.Slot] == BeltFilter.Overflow);
     }
 
     /// Tries the allowed outputs round-robin from the belt's cursor; the first that takes the front item moves the
@@ -204,7 +204,7 @@ public sealed class BeltSystem
         int f = link.Feeders.IndexOf(feeder);
         if (f < 0) return true;
         string filter = Ensure(mergerId).FilterSlots[link.FeederSlots[f]];
-        return filter == "" || filter == item;
+        return filter == BeltFilter.Any || filter == item;
     }
 
     /// A merger takes its feeders in turn starting at its cursor: a feeder may pass unless one before it in that

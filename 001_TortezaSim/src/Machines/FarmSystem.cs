@@ -1,5 +1,6 @@
 using Torteza.Sim.Core;
 using Torteza.Sim.Data;
+using Torteza.Sim.Kinetics;
 
 namespace Torteza.Sim.Machines;
 
@@ -43,7 +44,7 @@ public sealed class FarmSystem
     }
 
     internal static long ActionTicks(double seconds, double rpm) =>
-        Math.Max(1, (long)Math.Ceiling(SimClock.SecondsToTicks(seconds) * 16.0 / Math.Max(rpm, 0.0001)));
+        Math.Max(1, (long)Math.Ceiling(SimClock.SecondsToTicks(seconds) * KineticSystem.ReferenceRpm / Math.Max(rpm, 0.0001)));
 
     internal void Step(Building b, FarmDef farm, MachineState s, double rpm)
     {
@@ -94,7 +95,7 @@ public sealed class FarmSystem
     // ---------------------------------------------------------------------
 
     static bool Fits(MachineState s, RecipeDef recipe) =>
-        recipe.Outputs.All(o => s.OutputItems.GetValueOrDefault(o.Item) + o.Count <= 64);
+        recipe.Outputs.All(o => s.OutputItems.GetValueOrDefault(o.Item) + o.Count <= MachineState.MaxStack);
 
     /// <summary>The tile the next cycle belongs to, plus whether the only thing standing
     /// in its way is a full output. A farm that found nothing is idle, a farm that found

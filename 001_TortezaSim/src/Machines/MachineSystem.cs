@@ -1,5 +1,6 @@
 using Torteza.Sim.Core;
 using Torteza.Sim.Data;
+using Torteza.Sim.Kinetics;
 
 namespace Torteza.Sim.Machines;
 
@@ -199,7 +200,7 @@ public sealed class MachineSystem
 
     /// <summary>Ticks a recipe needs at a given spin; at 16 rpm it takes its base time.</summary>
     public static long DurationAt(RecipeDef recipe, double rpm)
-        => Math.Max(1, (long)Math.Ceiling(World.TicksOf(recipe) * 16 / Math.Max(rpm, 0.0001)));
+        => Math.Max(1, (long)Math.Ceiling(World.TicksOf(recipe) * KineticSystem.ReferenceRpm / Math.Max(rpm, 0.0001)));
 
     /// <summary>Powered and working, idle wanting inputs, or idle wanting somewhere to put the output: different answers, different overlays.</summary>
     public MachineStatus Status(Building b)
@@ -277,7 +278,7 @@ public sealed class MachineSystem
         {
             if (!_states.TryGetValue(building.Id, out var state)) continue;
             var burns = _world.Data.Machines[building.MachineId].BurnsFuel;
-            var rpm = 16.0;                  // a burner is on no network; it always runs at rest
+            var rpm = KineticSystem.ReferenceRpm; // a burner is on no network; it always runs at rest
             if (!burns)
             {
                 var net = _world.Kinetics.NetworkOf(building.Id);

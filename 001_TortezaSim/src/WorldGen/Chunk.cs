@@ -7,9 +7,9 @@ namespace Torteza.Sim.WorldGen;
 /// </summary>
 public readonly record struct ChunkPos(int X, int Z)
 {
-    public static ChunkPos Of(GridPos p) => new(FloorDiv(p.X, 32), FloorDiv(p.Z, 32));
+    public static ChunkPos Of(GridPos p) => new(FloorDiv(p.X, Chunk.Size), FloorDiv(p.Z, Chunk.Size));
 
-    public GridPos Origin => new(X * 32, Z * 32);
+    public GridPos Origin => new(X * Chunk.Size, Z * Chunk.Size);
 
     private static int FloorDiv(int a, int b) => a >= 0 ? a / b : (a - b + 1) / b;
 }
