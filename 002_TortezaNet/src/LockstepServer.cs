@@ -17,7 +17,7 @@ public sealed class LockstepServer : INetEventListener, IDisposable
     private readonly string _dataHash;
     private readonly Dictionary<int, Session> _sessions = new();
     private readonly List<(int PlayerId, Command Command)> _inbox = new();
-    private readonly Dictionary<long, ulong> _hashes = new(); // 20-tick boundaries
+    private readonly Dictionary<long, ulong> _hashes = new(); // HashInterval boundaries
     private readonly NetDataWriter _writer = new();
 
     public World World { get; }
@@ -52,7 +52,7 @@ public sealed class LockstepServer : INetEventListener, IDisposable
     /// <summary>The host machine's player acts through the same inbox.</summary>
     public void SubmitLocal(Command command, int playerId) => _inbox.Add((playerId, command));
 
-    public void SubmitSystem(Command command) => _inbox.Add((0, command));
+    public void SubmitSystem(Command command) => _inbox.Add((PlayerState.SystemId, command));
 
     /// <summary>
     /// One drain of the network and one world step, broadcast to every
@@ -83,10 +83,10 @@ public sealed class LockstepServer : INetEventListener, IDisposable
         foreach (var s in _sessions.Values.Where(s => s.JoinPending).ToList())
         {
             s.JoinPending = false;
-            s.PlayerId = World.PlayerByKey(s.Key)?.Id ?? 0;
+            s.PlayerId = World.PlayerByKey(s.Key)?.Id ?? PlayerState.SystemId;
             if (s.Gone)
             {
-                if (s.PlayerId != 0) SubmitSystem(new LeaveCommand(s.PlayerId));
+                if (s.PlayerId != PlayerState.SystemId) SubmitSystem(new LeaveCommand(s.PlayerId));
                 _sessions.Remove(s.Peer.Id);
             }
             else
@@ -99,7 +99,7 @@ public sealed class LockstepServer : INetEventListener, IDisposable
         if (World.Tick % Protocol.HashInterval == 0)
         {
             _hashes[World.Tick] = StateHash.Of(World);
-            _hashes.Remove(World.Tick - Protocol.HashInterval * 60L); // keep a minute of history
+            _hashes.Remove(World.Tick - HashHistorySeconds * SimClock.TicksPerSecond); // keep a minute of history
         }
     }
 

@@ -167,8 +167,7 @@ public sealed class LockstepClient : INetEventListener, IDisposable
     public void OnNetworkReceive(NetPeer peer, NetPacketReader reader, byte channelNumber, DeliveryMethod deliveryMethod)
     {
         if (reader.AvailableBytes < 1) return;
-        var type = (Msg)reader.GetByte();
-        switch (type)
+        switch ((Msg)reader.GetByte())
         {
             case Msg.Welcome:
                 PlayerId = reader.GetInt();
