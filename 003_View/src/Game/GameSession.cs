@@ -58,7 +58,7 @@ public partial class GameSession : Node
 
     /// <summary>Who "we" are in the world being played: 1 on a solo/hosted game, the
     /// server's answer on a client.</summary>
-    public int LocalPlayerId { get; private set; } = 1;
+    public int LocalPlayerId { get; private set; } = PlayerState.HostId;
 
     public Torteza.Net.LockstepServer? Server { get; private set; }
     public Torteza.Net.LockstepClient? Client { get; private set; }
@@ -218,7 +218,7 @@ public partial class GameSession : Node
     /// <summary>
     /// Publishes the world you are playing alone, so people nearby can join it.
     /// </summary>
-    public string? OpenToFriends(World world, int port = 24680, bool tryUpnp = true)
+    public string? OpenToFriends(World world, int port = Torteza.Net.Protocol.DefaultPort, bool tryUpnp = true)
     {
         if (Server != null) return null;
         _ = Data; // fixes DataHash
@@ -312,7 +312,7 @@ public partial class GameSession : Node
             CurrentSaveId = "";
             _meta = new SaveData { Name = "Vitrine" };
             var vitrine = ShowcaseWorld.Create(Data);
-            LocalPlayerId = 1;
+            LocalPlayerId = PlayerState.HostId;
             return vitrine;
         }
         var request = _pending ?? new NewGame("Teste (F6)", RandomSeedText(), "dev-f6"); // game scene opened directly

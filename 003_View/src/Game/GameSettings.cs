@@ -123,7 +123,7 @@ public static class GameSettings
     }
 
     static float Volume(ConfigFile cfg, string key, float fallback) =>
-        Math.Clamp((float)(double)cfg.GetValue("audio", key, (double)fallback), 0f, 1f);
+        Math.Clamp((float)cfg.GetValue("audio", key, fallback), 0f, 1f);
 
     /// Fires on every slider tick so values preview instantly.
     public static event Action? AudioChanged;

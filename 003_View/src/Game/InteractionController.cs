@@ -139,12 +139,11 @@ public partial class InteractionController : Node
             return;
         }
         // Aim only at tiles with a feature; a lake counts only while it can be harvested.
-        var aimedAt = HoverTile is { } aim && _host.World.Map.GetTile(aim) is { Feature: not Feature.None }
+        var target = HoverTile is { } aim && _host.World.Map.GetTile(aim) is { Feature: not Feature.None }
                       && !(_host.World.Map.GetTile(aim) is { Feature: Feature.Seaweed }
                            && _host.World.CanHarvest(aim, out _, _host.Me) != ActionError.None)
             ? HoverTile
             : null;
-        GridPos? target = aimedAt;
         if (target != _sentHarvestTarget)
         {
             _host.Submit(new HarvestCommand(target));
@@ -204,8 +203,8 @@ public partial class InteractionController : Node
                 case MouseButton.Right when BuildMachineId != null:
                     CancelBuild();
                     break;
-                case MouseButton.Right when HoverTile is { } floored && world.Buildings.At(floored) != null:
-                    _host.Submit(new RemoveCommand(floored));
+                case MouseButton.Right when HoverTile is { } occupied && world.Buildings.At(occupied) != null:
+                    _host.Submit(new RemoveCommand(occupied));
                     break;
                 case MouseButton.Right:
                     break;

@@ -24,7 +24,7 @@ public static class SaveStore
         var entries = new List<Entry>();
         foreach (var path in Directory.GetFiles(Dir, "*.json"))
         {
-            var id = System.IO.Path.GetFileNameWithoutExtension(path);
+            var id = Path.GetFileNameWithoutExtension(path);
             try { entries.Add(new Entry(id, SaveSerializer.FromJson(File.ReadAllText(path)), null)); }
             catch (Exception e) when (e is SaveFormatException or IOException)
             {

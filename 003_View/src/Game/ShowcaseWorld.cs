@@ -21,7 +21,7 @@ public static class ShowcaseWorld
 
     public static World Create(GameData data)
     {
-        var w = new World(data, Torteza.Sim.WorldGen.WorldSeed.FromText(SeedText), Planet.Earth);
+        var w = new World(data, WorldSeed.FromText(SeedText), Planet.Earth);
         w.Join("showcase", "Lenhador");
         var spawn = w.Map.Spawn;
         foreach (var it in data.Items.Values.Where(i => !data.Machines.ContainsKey(i.Id)))
@@ -38,8 +38,8 @@ public static class ShowcaseWorld
             Place(w, "water_wheel", s.Wheel, s.WheelFacing);
             Place(w, "shaft", s.Shaft, s.Dir);
             Place(w, "saw", s.Saw, Direction.East);
-            w.Submit(new SetRecipeCommand(s.Saw, "saw_strip_log"), 1);
-            w.Submit(new InsertCommand(s.Saw, "log", 64), 1);
+            w.Submit(new SetRecipeCommand(s.Saw, "saw_strip_log"), PlayerState.HostId);
+            w.Submit(new InsertCommand(s.Saw, "log", 64), PlayerState.HostId);
             w.Step();
             var belt = BeltLayout(w, s.Saw, s.Dir);
             if (belt is { } b)
@@ -53,9 +53,9 @@ public static class ShowcaseWorld
         if (FreeSpot(w, "furnace", spawn, 2) is { } f)
         {
             Place(w, "furnace", f, Direction.East);
-            w.Submit(new SetRecipeCommand(f, "cook_seaweed"), 1);
-            w.Submit(new InsertCommand(f, "seaweed", 64), 1);
-            w.Submit(new InsertCommand(f, "log", 32), 1);
+            w.Submit(new SetRecipeCommand(f, "cook_seaweed"), PlayerState.HostId);
+            w.Submit(new InsertCommand(f, "seaweed", 64), PlayerState.HostId);
+            w.Submit(new InsertCommand(f, "log", 32), PlayerState.HostId);
             w.Step();
         }
 
@@ -76,11 +76,11 @@ public static class ShowcaseWorld
             var st = world.Machines.StateOf(b.Id);
             if (st is null) continue;
             if (b.MachineId == "saw" && st.Input.GetValueOrDefault("log") < 16)
-                world.Submit(new InsertCommand(b.Origin, "log", 48), 1);
+                world.Submit(new InsertCommand(b.Origin, "log", 48), PlayerState.HostId);
             if (b.MachineId == "furnace" && st.Input.GetValueOrDefault("seaweed") < 16)
-                world.Submit(new InsertCommand(b.Origin, "seaweed", 48), 1);
+                world.Submit(new InsertCommand(b.Origin, "seaweed", 48), PlayerState.HostId);
             if (b.MachineId == "furnace" && st.Fuel.GetValueOrDefault("log") < 8)
-                world.Submit(new InsertCommand(b.Origin, "log", 24), 1);
+                world.Submit(new InsertCommand(b.Origin, "log", 24), PlayerState.HostId);
         }
     }
 
@@ -89,7 +89,7 @@ public static class ShowcaseWorld
     private static void Place(World world, string id, GridPos tile, Direction facing)
     {
         world.Player.Teleport(tile.X + 0.5, tile.Z + 0.5);     // building rules need us close
-        world.Submit(new PlaceCommand(id, tile, facing), 1);
+        world.Submit(new PlaceCommand(id, tile, facing), PlayerState.HostId);
         world.Step();
     }
 

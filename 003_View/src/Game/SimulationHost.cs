@@ -27,7 +27,7 @@ public partial class SimulationHost : Node
     private double _sinceSave;
 
     public World World { get; private set; } = null!;
-    public int LocalPlayerId { get; private set; } = 1;
+    public int LocalPlayerId { get; private set; } = PlayerState.HostId;
     public PlayerState Me => World.PlayerById(LocalPlayerId) ?? World.Host;
 
     /// <summary>Sessão atual (mesma do boot), pra checar estado offline vs multiplayer.</summary>
@@ -39,7 +39,7 @@ public partial class SimulationHost : Node
     public bool IsOnline => IsClient || IsHosting;
 
     /// <summary>O evento é global (jogador 0) ou do jogador local?</summary>
-    public bool IsMine(SimEvent e) => e.PlayerId == 0 || e.PlayerId == LocalPlayerId;
+    public bool IsMine(SimEvent e) => e.PlayerId == PlayerState.SystemId || e.PlayerId == LocalPlayerId;
 
     /// <summary>Eventos da sim (recurso conquistado, vitória/derrota) no tick em que ocorrem.</summary>
     public event Action<SimEvent>? EventRaised;
@@ -64,7 +64,7 @@ public partial class SimulationHost : Node
         LocalPlayerId = GameSession.Instance.LocalPlayerId;
 
         GD.Print($"[Torteza] Mundo pronto: seed {World.Seed}, spawn {World.Map.Spawn}, " +
-                 $"jogador {LocalPlayerId}{(IsClient ? " (cliente)" : "")}. Sim a {20} TPS.");
+                 $"jogador {LocalPlayerId}{(IsClient ? " (cliente)" : "")}. Sim a {SimClock.TicksPerSecond} TPS.");
     }
 
     /// <summary>Submit é a única saída da UI pro estado do jogo.</summary>

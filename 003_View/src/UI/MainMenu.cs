@@ -261,7 +261,7 @@ public partial class MainMenu : Control
         else
         {
             GameSession.Instance.PrepareShowcase();
-            _showcase = (GD.Load<PackedScene>("res://scenes/Game.tscn")).Instantiate();
+            _showcase = GD.Load<PackedScene>("res://scenes/Game.tscn").Instantiate();
             AddChild(_showcase);
             // The full game scene as a screensaver: no HUD, windows or input
             // controllers, the camera orbiting in autopilot.

@@ -176,9 +176,9 @@ public partial class PlayerView : Node3D
 
 		var world = Host.World;
 		var body = p.Body;
-		var velocity = body.X - body.PrevX;
-		double speedVert = body.Z - body.PrevZ;
-		bool moving = velocity * velocity + speedVert * speedVert > 1e-8;
+		double stepX = body.X - body.PrevX;
+		double stepZ = body.Z - body.PrevZ;
+		bool moving = stepX * stepX + stepZ * stepZ > 1e-8;
 		_buildTimer -= delta;
 
 		string name; // chop > walk > build > idle
@@ -190,7 +190,7 @@ public partial class PlayerView : Node3D
 		else if (moving)
 		{
 			name = Walk;
-			_targetYaw = Mathf.Atan2((float)-velocity, (float)-speedVert);
+			_targetYaw = Mathf.Atan2((float)-stepX, (float)-stepZ);
 		}
 		else if (_buildTimer > 0 || ((p.Crafting.Jobs.Count > 0) && world.NearCraftingStation(p)))
 		{
@@ -204,9 +204,9 @@ public partial class PlayerView : Node3D
 		// all other animations play at normal speed.
 		if (_anim != null)
 		{
-			float render = Mathf.Sqrt((float)(velocity * velocity + speedVert * speedVert));
-			float expected = 0.05f;
-			float rate = name == Walk ? Mathf.Clamp(render / (6 * expected), 0.4f, 1.6f) * 1.6f : 1;
+			float distance = Mathf.Sqrt((float)(stepX * stepX + stepZ * stepZ));
+			float expected = (float)(Player.Speed * SimClock.SecondsPerTick);
+			float rate = name == Walk ? Mathf.Clamp(distance / expected, 0.4f, 1.6f) * 1.6f : 1;
 			_anim.SpeedScale = rate;
 			if (_silhouetteAnim != null)
 				_silhouetteAnim.SpeedScale = rate;

@@ -3,8 +3,8 @@ using Godot.Collections;
 
 namespace Torteza.View;
 
-        /// <summary>Referência de árvore por índice de multimesh — sem um nó
-        /// (e um script) por árvore.</summary>
+/// <summary>Referência de árvore por índice de multimesh — sem um nó
+/// (e um script) por árvore.</summary>
 /// <param name="Multimesh">Qual multimesh guarda esta árvore.</param>
 /// <param name="Index">O índice da instância dentro do multimesh.</param>
 /// <param name="Transform">A transformação da instância.</param>
