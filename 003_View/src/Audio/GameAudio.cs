@@ -55,7 +55,7 @@ public partial class GameAudio : Node
         // o áudio, e um botão novo já nasce com feedback.
         GetTree().NodeAdded += OnNodeAdded;
 
-        GD.Print($"[Áudio] {SoundBank.Count} sons em res://assets/audio");
+        GD.Print($"[Áudio] {SoundBank.Count} sons em {SoundBank.Root}");
     }
 
     // Todo nó que entra na árvore passa por aqui — é onde os botões ganham o clique.

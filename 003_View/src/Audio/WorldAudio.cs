@@ -54,13 +54,13 @@ namespace Torteza.Audio
             _listener.MakeCurrent();
 
             // Day and night are crossfaded against each other, so one of them is always audible.
-            _day = new LoopLayer(this, "Ambience", false, "AmbDay") { FadeSpeed = .4f };
-            _night = new LoopLayer(this, "Ambience", false, "AmbNight") { FadeSpeed = .4f };
-            _water = new LoopLayer(this, "Ambience", false, "AmbWater") { FadeSpeed = .6f, BaseDb = -3 };
+            _day = new LoopLayer(this, GameAudio.AmbienceBus, false, "AmbDay") { FadeSpeed = .4f };
+            _night = new LoopLayer(this, GameAudio.AmbienceBus, false, "AmbNight") { FadeSpeed = .4f };
+            _water = new LoopLayer(this, GameAudio.AmbienceBus, false, "AmbWater") { FadeSpeed = .6f, BaseDb = -3 };
             _water.SetSound("amb_water");
 
             for (int i = 0; i < MachineSlots; i++)
-                _machines.Add((new LoopLayer(this, "Sfx", true, $"Machine{i}")
+                _machines.Add((new LoopLayer(this, GameAudio.SfxBus, true, $"Machine{i}")
                                    { FadeSpeed = 2.5f, BaseDb = -6 }, null));
 
             Audio?.SetMusicContext(_showcase ? MusicContext.Menu : MusicContext.Day);
@@ -104,7 +104,7 @@ namespace Torteza.Audio
             }
 
             if (_launched) Audio?.PlayStinger("music_launch");
-            else if (_completed) Audio?.Play("chapter_complete", "Ui");
+            else if (_completed) Audio?.Play("chapter_complete", GameAudio.UiBus);
             _launched = _completed = false;
         }
 
@@ -169,7 +169,7 @@ namespace Torteza.Audio
         /// <summary>
         /// Pick the six working machines nearest the ear and give each a voice.
         /// Machines keep their voice between refreshes, so a layer's loop stays continuous.
-        /// Belts, repeaters and gears are no sources.
+        /// Belts, shafts and cogs are no sources.
         /// </summary>
         private void AssignMachines()
         {
@@ -221,7 +221,7 @@ namespace Torteza.Audio
         private void OnSimEvent(SimEvent e)
         {
             if (_showcase || Audio is null) return;
-            bool mine = e.PlayerId != 0 && _host.IsMine(e);
+            bool mine = e.PlayerId != PlayerState.SystemId && _host.IsMine(e);
 
             switch (e)
             {
@@ -243,24 +243,24 @@ namespace Torteza.Audio
                 case Harvested h:
                     var what = HarvestSound(h.RecipeId);
                     if (what is not null) Audio.PlayAt(what, GridMath.TileCenter(h.Tile));
-                    if (mine) Audio.Play("pickup", "Ui", -4f, .05f);
+                    if (mine) Audio.Play("pickup", GameAudio.UiBus, -4f, .05f);
                     break;
                 case Planted pl: Audio.PlayAt("plant", GridMath.TileCenter(pl.Tile)); break;
                 case Fertilized f: Audio.PlayAt("fertilize", GridMath.TileCenter(f.Tile)); break;
 
                 case CraftFinished:
-                    if (mine) Audio.Play("craft_done", "Ui");
+                    if (mine) Audio.Play("craft_done", GameAudio.UiBus);
                     break;
                 case ActionRejected:
-                    if (mine) Audio.Play("ui_error", "Ui");
+                    if (mine) Audio.Play("ui_error", GameAudio.UiBus);
                     break;
                 case ChapterReady:
-                    Audio.Play("chapter_ready", "Ui");
+                    Audio.Play("chapter_ready", GameAudio.UiBus);
                     break;
                 case Launched:
                     _launched = true;
-                    var r = World.Buildings.All.FirstOrDefault(b => World.Data.Machines[b.MachineId].Delivery);
-                    if (r is not null) Audio.PlayAt("rocket_launch", CenterOf(r), 4f, 0f);
+                    var pad = World.Buildings.All.FirstOrDefault(b => World.Data.Machines[b.MachineId].Delivery);
+                    if (pad is not null) Audio.PlayAt("rocket_launch", CenterOf(pad), 4f, 0f);
                     else Audio.Play("rocket_launch");
                     break;
                 case ChapterCompleted:
@@ -268,10 +268,10 @@ namespace Torteza.Audio
                     break;
 
                 case PlayerJoined j:
-                    if (j.Id != _host.LocalPlayerId) Audio.Play("player_join", "Ui");
+                    if (j.Id != _host.LocalPlayerId) Audio.Play("player_join", GameAudio.UiBus);
                     break;
                 case PlayerLeft l:
-                    if (l.Id != _host.LocalPlayerId) Audio.Play("player_leave", "Ui");
+                    if (l.Id != _host.LocalPlayerId) Audio.Play("player_leave", GameAudio.UiBus);
                     break;
             }
         }
@@ -301,14 +301,14 @@ namespace Torteza.Audio
             if (Audio is null || view.State is null) return;
             // Other players sound a little quieter than the local one.
             var pos = view.GlobalPosition;
-            float bus = view.State.Id == _host.LocalPlayerId ? 0f : -4f;
+            float gainDb = view.State.Id == _host.LocalPlayerId ? 0f : -4f;
 
             switch (kind)
             {
-                case "step":
-                    Audio.PlayAt(StepSound(view.State.Body.X, view.State.Body.Z), pos, bus - 6f, .1f);
+                case PlayerView.BeatStep:
+                    Audio.PlayAt(StepSound(view.State.Body.X, view.State.Body.Z), pos, gainDb - 6f, .1f);
                     break;
-                case "chop" when view.State.Body.HarvestTarget is { } t:
+                case PlayerView.BeatChop when view.State.Body.HarvestTarget is { } t:
                     var what = World.Map.GetTile(t).Feature switch
                     {
                         Feature.Tree or Feature.Plant => "chop_wood",
@@ -316,10 +316,10 @@ namespace Torteza.Audio
                         Feature.Seaweed => "chop_seaweed",
                         _ => null,
                     };
-                    if (what is not null) Audio.PlayAt(what, GridMath.TileCenter(t), bus - 2f, .08f);
+                    if (what is not null) Audio.PlayAt(what, GridMath.TileCenter(t), gainDb - 2f, .08f);
                     break;
-                case "hammer":
-                    Audio.PlayAt("build_hammer", pos, bus - 8f, .08f);
+                case PlayerView.BeatHammer:
+                    Audio.PlayAt("build_hammer", pos, gainDb - 8f, .08f);
                     break;
             }
         }
@@ -329,7 +329,7 @@ namespace Torteza.Audio
         {
             var map = World.Map;
             var tile = map.GetTile(new GridPos((int)Math.Floor(x), (int)Math.Floor(z)));
-            var base_ = tile.Terrain switch
+            var sound = tile.Terrain switch
             {
                 Terrain.River or Terrain.Water => "step_water",
                 Terrain.Sand => "step_sand",
@@ -338,9 +338,9 @@ namespace Torteza.Audio
                 Terrain.Snow => "step_snow",
                 _ => "step_grass",
             };
-            return SoundBank.Has(base_)
-                ? base_
-                : SoundBank.FirstExisting("step_grass") ?? base_;
+            return SoundBank.Has(sound)
+                ? sound
+                : SoundBank.FirstExisting("step_grass") ?? sound;
         }
     }
 }

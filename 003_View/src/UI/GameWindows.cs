@@ -80,7 +80,7 @@ public partial class GameWindows : Control
     {
         _interaction.CancelBuild();
         if ((Open == Kind.None) != (kind == Kind.None))
-            GameAudio.Instance?.Play(kind == Kind.None ? "ui_close" : "ui_open", "Ui");
+            GameAudio.Instance?.Play(kind == Kind.None ? "ui_close" : "ui_open", GameAudio.UiBus);
         Open = kind;
         _buildingId = buildingId;
         _signature = "";
