@@ -79,7 +79,7 @@ public partial class GameHud : Control
 		_storyToggle = new Button
 		{
 			Name = "StoryToggle",
-			ThemeTypeVariation = "FlatButton",
+			ThemeTypeVariation = UiTheme.Flat,
 			FocusMode = FocusModeEnum.None,
 			TooltipText = "Mostrar/esconder a história do capítulo",
 			SizeFlagsVertical = SizeFlags.ShrinkCenter,
@@ -150,7 +150,7 @@ public partial class GameHud : Control
 
 	private static VBoxContainer Panel(Control parent, string title)
 	{
-		var panel = new PanelContainer { ThemeTypeVariation = "PlatePanel" };
+		var panel = new PanelContainer { ThemeTypeVariation = UiTheme.Plate };
 		parent.AddChild(panel);
 		var padder = new MarginContainer();
 		foreach (var side in new[] { "left", "right", "top", "bottom" })

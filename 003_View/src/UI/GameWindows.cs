@@ -62,7 +62,7 @@ public partial class GameWindows : Control
         var anchor = new CenterContainer { MouseFilter = MouseFilterEnum.Ignore };
         anchor.SetAnchorsPreset(LayoutPreset.FullRect);
         AddChild(anchor);
-        _panel = new PanelContainer { Visible = false, ThemeTypeVariation = "WindowPanel" };
+        _panel = new PanelContainer { Visible = false, ThemeTypeVariation = UiTheme.Window };
         anchor.AddChild(_panel);
         var margin = new MarginContainer();
         foreach (var s in new[] { "left", "right", "top", "bottom" }) margin.AddThemeConstantOverride("margin_" + s, 4);
@@ -458,7 +458,7 @@ public partial class GameWindows : Control
                 CustomMinimumSize = new Vector2(0, 50),
                 Icon = Torteza.View.ModelLibrary.Icon(recipe.Outputs[0].Item),
                 ExpandIcon = true,
-                ThemeTypeVariation = "FlatButton",
+                ThemeTypeVariation = UiTheme.Flat,
             };
             row.AddThemeConstantOverride("icon_max_width", RecipeIcon);
             row.AddThemeFontSizeOverride("font_size", 13);
@@ -689,7 +689,7 @@ public partial class GameWindows : Control
                 ExpandIcon = true,
                 Disabled = !Me.Inventory.Has(recipe.Inputs),
                 TooltipText = $"{recipe.Seconds:0.#} s",
-                ThemeTypeVariation = "FlatButton",
+                ThemeTypeVariation = UiTheme.Flat,
             };
             button.AddThemeConstantOverride("icon_max_width", 40);
             button.AddThemeFontSizeOverride("font_size", 13);

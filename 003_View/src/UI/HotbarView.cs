@@ -46,7 +46,7 @@ public partial class HotbarView : Control
 
         var panel = new PanelContainer
         {
-            ThemeTypeVariation = "PlatePanel",
+            ThemeTypeVariation = UiTheme.Plate,
             MouseFilter = MouseFilterEnum.Ignore,
             SizeFlagsHorizontal = SizeFlags.ShrinkCenter
         };
@@ -100,5 +100,5 @@ public partial class HotbarView : Control
         _barLabel.Text = hb.Unlocked > 1 ? $"Barra {hb.Active + 1}/{hb.Unlocked} · Shift + roda troca" : "";
     }
 
-    private static void Highlight(Button b) => b.ThemeTypeVariation = "SlotSelectedButton";
+    private static void Highlight(Button b) => b.ThemeTypeVariation = UiTheme.SlotSelected;
 }

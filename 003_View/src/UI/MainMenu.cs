@@ -86,7 +86,7 @@ public partial class MainMenu : Control
         brandRow.AddChild(brandText);
         column.AddChild(brandRow);
 
-        var plate = new PanelContainer { ThemeTypeVariation = "WindowPanel", SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin };
+        var plate = new PanelContainer { ThemeTypeVariation = UiTheme.Window, SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin };
         column.AddChild(plate);
 
         var pages = new VBoxContainer { CustomMinimumSize = new Vector2(500, 0) };
@@ -138,7 +138,7 @@ public partial class MainMenu : Control
 
     private void BuildUpdatePlate()
     {
-        _updatePlate = new PanelContainer { ThemeTypeVariation = "PlatePanel", Visible = false };
+        _updatePlate = new PanelContainer { ThemeTypeVariation = UiTheme.Plate, Visible = false };
         _updatePlate.SetAnchorsAndOffsetsPreset(LayoutPreset.TopRight, LayoutPresetMode.Minsize, 24);
         _updatePlate.GrowHorizontal = Control.GrowDirection.Begin;
         var box = new VBoxContainer { CustomMinimumSize = new Vector2(320, 0) };

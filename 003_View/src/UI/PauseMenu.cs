@@ -39,7 +39,7 @@ public partial class PauseMenu : CanvasLayer
         center.SetAnchorsPreset(Control.LayoutPreset.FullRect);
         _root.AddChild(center);
 
-        var panel = new PanelContainer { ThemeTypeVariation = "WindowPanel" };
+        var panel = new PanelContainer { ThemeTypeVariation = UiTheme.Window };
         center.AddChild(panel);
         var content = new VBoxContainer { CustomMinimumSize = new Vector2(360, 0) };
         content.AddThemeConstantOverride("separation", 10);

@@ -30,7 +30,7 @@ public partial class SettingsWindow : Control
         centre.SetAnchorsPreset(LayoutPreset.FullRect);
         AddChild(centre);
 
-        var panel = new PanelContainer { CustomMinimumSize = new Vector2(720, 580), ThemeTypeVariation = "WindowPanel" };
+        var panel = new PanelContainer { CustomMinimumSize = new Vector2(720, 580), ThemeTypeVariation = UiTheme.Window };
         centre.AddChild(panel);
 
         var pad = new MarginContainer();

@@ -24,7 +24,7 @@ namespace Torteza.UI
                 b.CustomMinimumSize = new Vector2(0, ButtonHeight);
                 b.AddThemeFontSizeOverride("font_size", 18);
             }
-            if (primary) b.ThemeTypeVariation = "PrimaryButton";
+            if (primary) b.ThemeTypeVariation = UiTheme.Primary;
             if (expand) b.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
             if (center) b.SizeFlagsHorizontal = Control.SizeFlags.ShrinkCenter;
             b.Pressed += onPressed;
@@ -41,7 +41,7 @@ namespace Torteza.UI
 
         public static Label Title(string text, int fontSize = 30)
         {
-            var l = new Label { Text = text, ThemeTypeVariation = "HeadingLabel" };
+            var l = new Label { Text = text, ThemeTypeVariation = UiTheme.Heading };
             l.AddThemeFontSizeOverride("font_size", fontSize);
             return l;
         }
@@ -49,7 +49,7 @@ namespace Torteza.UI
         /// <summary>Tiny blackboard section title.</summary>
         public static Label Caption(string text, int fontSize = 13)
         {
-            var l = new Label { Text = text.ToUpperInvariant(), ThemeTypeVariation = "CaptionLabel" };
+            var l = new Label { Text = text.ToUpperInvariant(), ThemeTypeVariation = UiTheme.Caption };
             l.AddThemeFontSizeOverride("font_size", fontSize);
             return l;
         }
@@ -74,7 +74,7 @@ namespace Torteza.UI
         {
             var b = new Button
             {
-                ThemeTypeVariation = "SlotButton",
+                ThemeTypeVariation = UiTheme.SlotType,
                 CustomMinimumSize = new Vector2(size, size),
                 FocusMode = Control.FocusModeEnum.None,
                 ExpandIcon = true,
