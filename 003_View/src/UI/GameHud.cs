@@ -248,7 +248,7 @@ public partial class GameHud : Control
 			var progress = _host.World.Progression.GoalProgress(_host.World, goal);
 			var (label, bar) = _goalRows[i];
 			var done = progress >= goal.Count;
-			label.Text = (done ? "✔ " : "") + Texts.Goal(Data, goal, (int)progress);
+			label.Text = (done ? "✔ " : "") + Texts.Goal(Data, goal, progress);
 			label.AddThemeColorOverride("font_color", done ? UiTheme.Good : UiTheme.Text);
 			bar.Value = System.Math.Clamp(progress / (double)System.Math.Max(1, goal.Count), 0, 1);
 		}
@@ -302,8 +302,8 @@ public partial class GameHud : Control
 					new Color("e3c770"), size: 20, seconds: 5); break;
 			case Launched:
 				Toast("Lançamento! Mais uma etapa do foguete pronta.", new Color("ffd27a"), size: 24, seconds: 4); break;
-			case ChapterCompleted go:
-				var done = Data.Chapters.First(ch => ch.Id == go.ChapterId);
+			case ChapterCompleted completed:
+				var done = Data.Chapters.First(ch => ch.Id == completed.ChapterId);
 				var next = _host.World.Progression.CurrentChapter;
 				Toast($"Capítulo {done.Id} concluído: {done.Name}!", new Color("e3c770"), size: 28, seconds: 5);
 				if (next is not null)

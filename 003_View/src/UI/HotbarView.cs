@@ -69,7 +69,7 @@ public partial class HotbarView : Control
 
         foreach (var old in _buttons) old.QueueFree();
         _buttons.Clear();
-        for (var i = 0; i < 9; i++)
+        for (var i = 0; i < Hotbars.SlotsPerBar; i++)
         {
             var id = hb.ActiveBar[i];
             var slot = i;

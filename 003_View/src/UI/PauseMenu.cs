@@ -55,7 +55,7 @@ public partial class PauseMenu : CanvasLayer
         _saveButton = UiKit.Button("Salvar", () => { _host.Save(); ShowStatus("Jogo salvo."); });
         content.AddChild(_saveButton);
         _hostButton = UiKit.Button("Abrir para amigos", OpenToFriends);
-        _hostButton.TooltipText = $"Outros jogadores entram no seu mundo pelo menu Multijogador (porta UDP {24680}).";
+        _hostButton.TooltipText = $"Outros jogadores entram no seu mundo pelo menu Multijogador (porta UDP {Protocol.DefaultPort}).";
         content.AddChild(_hostButton);
         content.AddChild(UiKit.Button("Configurações", () => _settings.Open()));
         _leaveButton = UiKit.Button("Salvar e voltar ao menu", () =>
@@ -115,7 +115,7 @@ public partial class PauseMenu : CanvasLayer
     /// message when it could not be opened.</summary>
     private void OpenToFriends()
     {
-        var err = GameSession.Instance.OpenToFriends(_host.World, 24680, true);
+        var err = GameSession.Instance.OpenToFriends(_host.World, Protocol.DefaultPort, true);
         ShowStatus(err ?? "Mundo aberto para amigos!");
         RefreshCoop();
     }
@@ -139,7 +139,7 @@ public partial class PauseMenu : CanvasLayer
         {
             var clients = session.Server.Clients.ToList();
             var who = clients.Count == 0 ? "ninguém conectado ainda"
-                                         : string.Join(", ", clients.Select(c => $"{c.Item1} ({c.Item2} ms)"));
+                                         : string.Join(", ", clients.Select(c => $"{c.Name} ({c.Ping} ms)"));
             var ips = GameSession.LanAddresses();
             _coop.Text = $"Aberto para amigos na porta UDP {session.Server.Port} · {who}\n"
                 + (ips.Count > 0

@@ -52,7 +52,7 @@ public partial class SettingsWindow : Control
         _tabs.AddChild(ControlsTab());
 
         var close = UiKit.Button("Fechar", Close, kit: true);
-        close.CustomMinimumSize = new Vector2(160, 44);
+        close.CustomMinimumSize = new Vector2(160, UiKit.ButtonHeight);
         close.SizeFlagsHorizontal = SizeFlags.ShrinkEnd;
         outer.AddChild(close);
     }
