@@ -261,7 +261,7 @@ public partial class MainMenu : Control
         else
         {
             GameSession.Instance.PrepareShowcase();
-            _showcase = GD.Load<PackedScene>("res://scenes/Game.tscn").Instantiate();
+            _showcase = GD.Load<PackedScene>(GameSession.GameScene).Instantiate();
             AddChild(_showcase);
             // The full game scene as a screensaver: no HUD, windows or input
             // controllers, the camera orbiting in autopilot.
@@ -282,12 +282,7 @@ public partial class MainMenu : Control
             if (rig != null)
             {
                 rig.StartOrbit();
-                var buildings = _showcase.GetNode<SimulationHost>("%SimulationHost").World.Buildings.All;
-                var list = new System.Collections.Generic.List<Building>();
-                foreach (Building b in buildings)
-                {
-                    list.Add(b);
-                }
+                var list = _showcase.GetNode<SimulationHost>("%SimulationHost").World.Buildings.All.ToList();
                 if (list.Count > 0)
                 {
                     double sx = 0, sz = 0;
@@ -390,11 +385,11 @@ public partial class MainMenu : Control
 
         box.AddChild(UiKit.Caption("Seu nome"));
         _playerName = UiKit.Input("como os outros te veem");
-        _playerName.MaxLength = 24;
+        _playerName.MaxLength = Protocol.MaxNameLength;
         box.AddChild(_playerName);
 
         box.AddChild(UiKit.Caption("Endereço do mundo"));
-        _address = UiKit.Input("ip ou ip:porta (porta padrão 24680)");
+        _address = UiKit.Input($"ip ou ip:porta (porta padrão {Protocol.DefaultPort})");
         _address.TextSubmitted += _ => Join();
         box.AddChild(_address);
 
