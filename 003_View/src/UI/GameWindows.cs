@@ -5,6 +5,8 @@ using Torteza.Audio;
 using Torteza.Game;
 using Torteza.Sim.Core;
 using Torteza.Sim.Data;
+using Torteza.Sim.Kinetics;
+using Torteza.Sim.Logistics;
 using Torteza.Sim.Machines;
 using Godot;
 
@@ -136,7 +138,7 @@ public partial class GameWindows : Control
     private string? HoveredHotbarId()
     {
         for (Node? n = GetViewport().GuiGetHoveredControl(); n != null; n = n.GetParent())
-            if (n.HasMeta("hotbar_id")) return n.GetMeta("hotbar_id").AsString();
+            if (n.HasMeta(UiKit.HotbarMeta)) return n.GetMeta(UiKit.HotbarMeta).AsString();
         return null;
     }
 
@@ -150,7 +152,7 @@ public partial class GameWindows : Control
             if (building == null || !building.Tiles.Any(Me.Body.CanReach)) { Close(); return; }
         }
         var state = building == null ? null : World.Machines.StateOf(building.Id);
-        var sigOfFilters = building == null ? "" : string.Join(",", World.Belts.StateOf(building.Id)?.Filters ?? System.Array.Empty<string>());
+        var sigOfFilters = building == null ? "" : string.Join(",", World.Belts.StateOf(building.Id)?.Filters ?? Array.Empty<string>());
         var sig = $"{Open}|{_buildingId}|{Me.Inventory.Version}|{state?.Version}|{state?.RecipeId}|{Me.Crafting.Jobs.Count}|{World.Progression.CurrentChapterId}|{Me.Hotbars.Version}|{World.Progression.Version}|{sigOfFilters}";
         if (sig != _signature) { _signature = sig; Rebuild(building); }
         UpdateLive(building, state);
@@ -257,7 +259,7 @@ public partial class GameWindows : Control
                     _ => new Color(1f, 0.72f, 0.55f),
                 };
             }
-            var rpm = net?.Rpm ?? (Data.Machines[building.MachineId].BurnsFuel ? 16d : 0d);
+            var rpm = net?.Rpm ?? (Data.Machines[building.MachineId].BurnsFuel ? KineticSystem.ReferenceRpm : 0d);
             // Fazendas trabalham por tempo de crescimento: a barra mostra o progresso da fazenda
             var farm = Data.Machines[building.MachineId].Farm;
             if (_progress != null && farm != null)
@@ -336,7 +338,7 @@ public partial class GameWindows : Control
             var id = def.Id;
             var affordable = World.CanAffordToBuild(def.Cost, Me);
             var cell = new VBoxContainer { CustomMinimumSize = new Vector2(150, 0) };
-            cell.SetMeta("hotbar_id", id); // o card inteiro (ícone, nome e custo) põe na hotbar com 1–9
+            cell.SetMeta(UiKit.HotbarMeta, id); // o card inteiro (ícone, nome e custo) põe na hotbar com 1–9
             var tip = Texts.MachineTooltip(Data, def);
             cell.TooltipText = tip;
             cell.MouseFilter = MouseFilterEnum.Pass;
@@ -408,7 +410,7 @@ public partial class GameWindows : Control
         {
             var id = item;
             var slot = UiKit.Slot(id, Texts.ItemName(Data, id) + " (clique para " + (planter ? "devolver" : "retirar") + ")",
-                $"{count}/64", SlotIcon);
+                $"{count}/{MachineState.MaxStack}", SlotIcon);
             slot.Pressed += () => _host.Submit(new TakeCommand(tile, planter));
             stock.AddChild(slot);
         }
@@ -476,7 +478,7 @@ public partial class GameWindows : Control
             {
                 var has = state.Input.GetValueOrDefault(ing.Item);
                 var slot = UiKit.Slot(ing.Item, "Entrada: " + Texts.ItemName(Data, ing.Item) + " (clique para devolver)",
-                    $"{has}/64", SlotIcon, null, has == 0);
+                    $"{has}/{MachineState.MaxStack}", SlotIcon, null, has == 0);
                 slot.Pressed += () => _host.Submit(new TakeCommand(tile, true));
                 io.AddChild(slot);
             }
@@ -489,7 +491,7 @@ public partial class GameWindows : Control
             {
                 var count = state.Output.GetValueOrDefault(itemId);
                 var slot = UiKit.Slot(itemId, "Saída: " + Texts.ItemName(Data, itemId) + " (clique para retirar)",
-                    $"{count}/64", SlotIcon, null, count == 0);
+                    $"{count}/{MachineState.MaxStack}", SlotIcon, null, count == 0);
                 slot.Pressed += () => _host.Submit(new TakeCommand(tile, false));
                 io.AddChild(slot);
             }
@@ -507,7 +509,7 @@ public partial class GameWindows : Control
             {
                 var id = itemId;
                 var slot = UiKit.Slot(id, "Combustível: " + Texts.ItemName(Data, id) + " (clique para devolver)",
-                    $"{count}/64", SlotIcon);
+                    $"{count}/{MachineState.MaxStack}", SlotIcon);
                 slot.Pressed += () => _host.Submit(new TakeCommand(tile, true));
                 fuels.AddChild(slot);
             }
@@ -562,15 +564,15 @@ public partial class GameWindows : Control
             row.AddChild(UiKit.Slot(goal.Item, Texts.ItemName(Data, goal.Item), "", 52, null, have >= goal.Count));
             var col = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
             col.Alignment = BoxContainer.AlignmentMode.Center;
-            col.AddChild(UiKit.Label($"{Texts.ItemName(Data, goal.Item)}   {System.Math.Min(have, goal.Count)}/{goal.Count}" + (have >= goal.Count ? "  ✔" : ""), 15, 1f));
+            col.AddChild(UiKit.Label($"{Texts.ItemName(Data, goal.Item)}   {Math.Min(have, goal.Count)}/{goal.Count}" + (have >= goal.Count ? "  ✔" : ""), 15, 1f));
             var bar = new ProgressBar { ShowPercentage = false, MaxValue = goal.Count, Value = have, CustomMinimumSize = new Vector2(0, 10) };
             col.AddChild(bar);
             row.AddChild(col);
             panel.AddChild(row);
         }
-        var done = Data.Chapters.Count(c => c.Goals.Any(g => g.Kind == GoalKind.Deliver));
+        var stages = Data.Chapters.Count(c => c.Goals.Any(g => g.Kind == GoalKind.Deliver));
         var made = Data.Chapters.Count(c => c.Id < World.Progression.CurrentChapterId && c.Goals.Any(g => g.Kind == GoalKind.Deliver));
-        panel.AddChild(UiKit.Label($"Etapas do foguete prontas: {made}/{done}", 13, 0.7f));
+        panel.AddChild(UiKit.Label($"Etapas do foguete prontas: {made}/{stages}", 13, 0.7f));
         if (goals.Count > 0)
         {
             var ready = World.Progression.ReadyToLaunch(World);
@@ -629,23 +631,23 @@ public partial class GameWindows : Control
         Header(def.Name, exit
             ? "Escolha o que sai por cada lado (olhando para onde ele aponta). O item vai para a saída com o nome dele;\nsem nenhuma, para as de \"qualquer item\"; se essas estiverem cheias, para a de \"excesso\"."
             : "Escolha o que pode entrar por cada lado (olhando para onde ele aponta). Item barrado espera na esteira.");
-        var filters = World.Belts.StateOf(building.Id)?.Filters ?? new[] { "", "", "" };
+        var filters = World.Belts.StateOf(building.Id)?.Filters ?? new[] { BeltFilter.Any, BeltFilter.Any, BeltFilter.Any };
         // Os três lados, na ordem em que os slots ficam no modelo (esquerda, frente, direita)
         var labels = exit
             ? new[] { "Saída da esquerda", "Saída da frente", "Saída da direita" }
             : new[] { "Entrada da esquerda", "Entrada de trás", "Entrada da direita" };
-        var options = new List<(string Id, string Text)> { ("", "Qualquer item"), ("#none", "Nada") };
-        if (exit) options.Add(("#overflow", "Excesso (o que as outras não levam)"));
+        var options = new List<(string Id, string Text)> { (BeltFilter.Any, "Qualquer item"), (BeltFilter.None, "Nada") };
+        if (exit) options.Add((BeltFilter.Overflow, "Excesso (o que as outras não levam)"));
         options.AddRange(Data.Items.Values.Where(i => !Data.Machines.ContainsKey(i.Id))
             .OrderBy(i => i.Name, StringComparer.CurrentCulture).Select(i => (i.Id, i.Name)));
         var grid = new GridContainer { Columns = 2 };
         grid.AddThemeConstantOverride("h_separation", 16);
         grid.AddThemeConstantOverride("v_separation", 10);
-        for (int slot = 0; slot < 3; slot++)
+        for (int slot = 0; slot < BeltFilter.Slots; slot++)
         {
-            var lado = UiKit.Label(labels[slot], 16, 1f);
-            lado.SizeFlagsVertical = SizeFlags.ShrinkCenter;
-            grid.AddChild(lado);
+            var side = UiKit.Label(labels[slot], 16, 1f);
+            side.SizeFlagsVertical = SizeFlags.ShrinkCenter;
+            grid.AddChild(side);
             var pick = new OptionButton { CustomMinimumSize = new Vector2(340, 44), FocusMode = FocusModeEnum.None, FitToLongestItem = false };
             pick.AddThemeConstantOverride("icon_max_width", 28);
             pick.GetPopup().AddThemeConstantOverride("icon_max_width", 28);
@@ -655,7 +657,7 @@ public partial class GameWindows : Control
                 var icon = Torteza.View.ModelLibrary.Icon(itemId);
                 if (icon != null) pick.AddIconItem(icon, text); else pick.AddItem(text);
             }
-            pick.Selected = System.Math.Max(0, options.FindIndex(o => o.Id == filters[slot]));
+            pick.Selected = Math.Max(0, options.FindIndex(o => o.Id == filters[slot]));
             var s = slot;
             pick.ItemSelected += index => _host.Submit(new SetBeltFilterCommand(tile, s, options[(int)index].Id));
             grid.AddChild(pick);
@@ -693,7 +695,7 @@ public partial class GameWindows : Control
             };
             button.AddThemeConstantOverride("icon_max_width", 40);
             button.AddThemeFontSizeOverride("font_size", 13);
-            button.SetMeta("hotbar_id", recipe.Outputs[0].Item);
+            button.SetMeta(UiKit.HotbarMeta, recipe.Outputs[0].Item);
             button.Pressed += () =>
             {
                 // Shift + clique: fabrica 5 de uma vez
