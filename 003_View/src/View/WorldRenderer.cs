@@ -35,10 +35,10 @@ public partial class WorldRenderer : Node3D
     private readonly Dictionary<ChunkPos, int> _occupancy = new();
 
     /// <summary>
-    /// Seaweed per chunk, so a chunk leaving the ring can take its trees with the terrain
-    /// they grow on.
+    /// Seaweed per chunk, so a chunk leaving the ring can take its seaweed with the terrain
+    /// it grows on.
     /// </summary>
-    private readonly Dictionary<ChunkPos, List<GridPos>> _treesByChunk = new();
+    private readonly Dictionary<ChunkPos, List<GridPos>> _seaweedByChunk = new();
     private readonly Dictionary<GridPos, TreeRef> _seaweed = new();
 
     /// <summary>Seaweed currently drawn below full size, so <see cref="UpdateRegrowth"/> only touches the trees that change.</summary>
@@ -79,7 +79,7 @@ public partial class WorldRenderer : Node3D
         foreach (var (pos, (root, _, _)) in _views)
         {
             root.QueueFree();
-            ForgetTrees(pos);
+            ForgetSeaweed(pos);
         }
         _views.Clear();
     }
@@ -135,10 +135,10 @@ public partial class WorldRenderer : Node3D
 
     private void UpdateChunks(int budget)
     {
-        var player = _host.Me.Body!;
+        var player = _host.Me.Body;
         var center = ChunkPos.Of(player.Tile);
         // Padded by one chunk beyond the camera's view.
-        var radius = Mathf.CeilToInt(_camera.ViewSize * TreeHeight / 32f) + 1;
+        var radius = Mathf.CeilToInt(_camera.ViewSize * TreeHeight / Chunk.Size) + 1;
 
         RefreshOccupancy();
 
@@ -158,7 +158,7 @@ public partial class WorldRenderer : Node3D
                 continue;
             if (budget-- <= 0) break;
 
-            if (haveView) { view.root.QueueFree(); ForgetTrees(pos); }
+            if (haveView) { view.root.QueueFree(); ForgetSeaweed(pos); }
 
             var chunk = _host.World.Map.GetChunk(pos);
             _views[pos] = (BuildChunk(chunk), chunk.Version, occ);
@@ -169,7 +169,7 @@ public partial class WorldRenderer : Node3D
         {
             _views[pos].root.QueueFree();
             _views.Remove(pos);
-            ForgetTrees(pos);
+            ForgetSeaweed(pos);
         }
     }
 
@@ -194,9 +194,9 @@ public partial class WorldRenderer : Node3D
     }
 
     /// <summary>Drops the seaweed a chunk carried; <see cref="BuildChunk"/> records it back when the chunk is drawn again.</summary>
-    private void ForgetTrees(ChunkPos pos)
+    private void ForgetSeaweed(ChunkPos pos)
     {
-        if (!_treesByChunk.Remove(pos, out var tiles)) return;
+        if (!_seaweedByChunk.Remove(pos, out var tiles)) return;
         foreach (var tile in tiles)
         {
             _seaweed.Remove(tile);
@@ -218,8 +218,8 @@ public partial class WorldRenderer : Node3D
             root.AddChild(new MeshInstance3D { Name = "Water", Mesh = water, MaterialOverride = _terrainMaterial, CastShadow = GeometryInstance3D.ShadowCastingSetting.Off });
 
         var props = new Dictionary<(string Model, string Name), List<GridPos>>();
-        for (var lz = 0; lz < 32; lz++)
-            for (var lx = 0; lx < 32; lx++)
+        for (var lz = 0; lz < Chunk.Size; lz++)
+            for (var lx = 0; lx < Chunk.Size; lx++)
             {
                 var tile = area[lx, lz];
                 (string Model, string Name) prop = tile.Feature switch
@@ -258,8 +258,8 @@ public partial class WorldRenderer : Node3D
         if (mesh == null && box == null) return;
 
         var mm = box != null ? NewMultiMesh(box, tiles.Count) : NewMultiMesh(mesh!, tiles.Count, useColors: false);
-        if (track != null && !_treesByChunk.ContainsKey(track.Value))
-            _treesByChunk[track.Value] = new List<GridPos>();
+        if (track != null && !_seaweedByChunk.ContainsKey(track.Value))
+            _seaweedByChunk[track.Value] = new List<GridPos>();
 
         for (var i = 0; i < tiles.Count; i++)
         {
@@ -278,7 +278,7 @@ public partial class WorldRenderer : Node3D
             {
                 var pos = new GridPos(x, z);
                 _seaweed[pos] = new TreeRef(mm, i, transform, modelId);
-                _treesByChunk[track.Value].Add(pos);
+                _seaweedByChunk[track.Value].Add(pos);
             }
         }
 
@@ -327,9 +327,9 @@ public partial class WorldRenderer : Node3D
         => Mathf.Lerp(Mathf.Lerp(a, b, fx), Mathf.Lerp(d, c, fx), fz);
     private static ArrayMesh BuildTerrainMesh(Area area)
     {
-        var verts = new List<Vector3>(32 * 32 * 6);
-        var normals = new List<Vector3>(32 * 32 * 6);
-        var colors = new List<Color>(32 * 32 * 6);
+        var verts = new List<Vector3>(Chunk.Size * Chunk.Size * 6);
+        var normals = new List<Vector3>(Chunk.Size * Chunk.Size * 6);
+        var colors = new List<Color>(Chunk.Size * Chunk.Size * 6);
 
         // A corner's colour is the mean of the four tiles around it, so neighbouring tiles
         // share their edge colours and the terrain shades smoothly like land does.
@@ -354,8 +354,8 @@ public partial class WorldRenderer : Node3D
             normals.Add(n); normals.Add(n); normals.Add(n);
         }
 
-        for (var z = 0; z < 32; z++)
-        for (var x = 0; x < 32; x++)
+        for (var z = 0; z < Chunk.Size; z++)
+        for (var x = 0; x < Chunk.Size; x++)
         {
             float Y(int cx, int cz) => area.Corner(cx, cz);
             Color C(int cx, int cz) => CornerColor(cx, cz);
@@ -392,8 +392,8 @@ public partial class WorldRenderer : Node3D
         var colors = new List<Color>();
         var uvs = new List<Vector2>();
 
-        for (var z = 0; z < 32; z++)
-        for (var x = 0; x < 32; x++)
+        for (var z = 0; z < Chunk.Size; z++)
+        for (var x = 0; x < Chunk.Size; x++)
         {
             if (!area.TouchesWater(x, z)) continue;
 
@@ -461,12 +461,12 @@ public partial class WorldRenderer : Node3D
     /// </summary>
     private void AddDecorations(Node3D root, Area area)
     {
-        var byModel = new Dictionary<string, List<ValueTuple<Transform3D, Color>>>();
+        var byModel = new Dictionary<string, List<(Transform3D, Color)>>();
         var buildings = _host.World.Buildings;
         var scale = Decorations.DensityFactor(GameSettings.DecorationDensity);
 
-        for (var lz = 0; lz < 32; lz++)
-            for (var lx = 0; lx < 32; lx++)
+        for (var lz = 0; lz < Chunk.Size; lz++)
+            for (var lx = 0; lx < Chunk.Size; lx++)
             {
                 var tile = area[lx, lz];
                 if (tile.Feature == Feature.Tree) continue;
@@ -491,12 +491,12 @@ public partial class WorldRenderer : Node3D
                     }
                     if (model == null) continue;
 
-                    var trees = tile.Feature is Feature.Seaweed;
-                    if (trees && model != "deco_grass") continue;
+                    var onSeaweed = tile.Feature is Feature.Seaweed;
+                    if (onSeaweed && model != "deco_grass") continue;
 
                     var salt = 1 + which * 7;
                     var variation = new Vector2(Variation(x * 3 + salt, z, 0.15f, 0.85f), Variation(x, z * 3 + salt, 0.15f, 0.85f));
-                    if (trees) variation.X = variation.X < 0.5f ? 0.1f : TreeHeight;
+                    if (onSeaweed) variation.X = variation.X < 0.5f ? 0.1f : TreeHeight;
 
                     var scaleVar = Variation(z + 17 * salt, x - 5, 0.8f, 1.25f) * (model == "deco_grass" ? 1.3f : 1f);
                     var yaw = Variation(x + 91 * salt, z + 13, 0f, Mathf.Tau);
@@ -509,8 +509,8 @@ public partial class WorldRenderer : Node3D
                     var tint = Decorations.Tint(tile) * Variation(x - 3, z + 29 * salt, 0.92f, 1.08f);
                     tint.A = 1f; // fully opaque
                     if (!byModel.TryGetValue(model, out var list))
-                        byModel[model] = list = new List<ValueTuple<Transform3D, Color>>();
-                    list.Add(new ValueTuple<Transform3D, Color>(transform, tint));
+                        byModel[model] = list = new List<(Transform3D, Color)>();
+                    list.Add((transform, tint));
                 }
 
             }
@@ -544,41 +544,42 @@ public partial class WorldRenderer : Node3D
     /// </summary>
     private sealed class Area
     {
-        private const int N = 34;                    // the 32×32 plus a one-tile border
+        private const int N = Chunk.Size + 2;        // the 32×32 plus a one-tile border
+        private const int CornersPerSide = Chunk.Size + 1;
 
         private readonly Tile[] _tiles = new Tile[N * N];
         private readonly Color[] _colors = new Color[N * N];
         private readonly bool[] _occupied = new bool[N * N];
         /// <summary>The slope height at every tile corner, precomputed once (the mesh and the
         /// hundreds of decorations below all ask for it).</summary>
-        private readonly float[] _corners = new float[33 * 33];
+        private readonly float[] _corners = new float[CornersPerSide * CornersPerSide];
 
         public Area(WorldMap map, BuildingMap buildings, Chunk chunk)
         {
             Origin = chunk.Pos.Origin;
 
-            for (var lz = -1; lz <= 32; lz++)
-                for (var lx = -1; lx <= 32; lx++)
+            for (var lz = -1; lz <= Chunk.Size; lz++)
+                for (var lx = -1; lx <= Chunk.Size; lx++)
                 {
                     var pos = new GridPos(Origin.X + lx, Origin.Z + lz);
-                    _tiles[Index(lx, lz)] = lx < 0 || lx >= 32 || lz < 0 || lz >= 32
+                    _tiles[Index(lx, lz)] = lx < 0 || lx >= Chunk.Size || lz < 0 || lz >= Chunk.Size
                         ? map.GetTile(pos) : chunk[lx, lz];
                     _occupied[Index(lx, lz)] = buildings.IsOccupied(pos);
                 }
-            for (var lz = -1; lz <= 32; lz++)
-                for (var lx = -1; lx <= 32; lx++)
+            for (var lz = -1; lz <= Chunk.Size; lz++)
+                for (var lx = -1; lx <= Chunk.Size; lx++)
                     _colors[Index(lx, lz)] = BaseColor(lx, lz);
 
             // A corner is as deep as the deepest tile around it — collected once (Corner() folds
             // four tiles, and the mesh looks each of its 33×33 corners up several times over).
-            for (var cz = 0; cz <= 32; cz++)
-                for (var cx = 0; cx <= 32; cx++)
+            for (var cz = 0; cz <= Chunk.Size; cz++)
+                for (var cx = 0; cx <= Chunk.Size; cx++)
                 {
                     var level = 0f;
                     for (var dz = -1; dz <= 0; dz++)
                         for (var dx = -1; dx <= 0; dx++)
                             level = Mathf.Min(level, WorldRenderer.BedOf(this[cx + dx, cz + dz]));
-                    _corners[cz * 33 + cx] = level;
+                    _corners[cz * CornersPerSide + cx] = level;
                 }
         }
 
@@ -590,12 +591,12 @@ public partial class WorldRenderer : Node3D
 
         public Color ColorOf(int x, int z) => _colors[Index(x, z)];
 
-        public float Corner(int cx, int cz) => _corners[cz * 33 + cx];
+        public float Corner(int cx, int cz) => _corners[cz * CornersPerSide + cx];
 
         public float HeightAt(float x, float z)
         {
-            var cx = Mathf.Clamp(Mathf.FloorToInt(x), 0, 31);
-            var cz = Mathf.Clamp(Mathf.FloorToInt(z), 0, 31);
+            var cx = Mathf.Clamp(Mathf.FloorToInt(x), 0, Chunk.Size - 1);
+            var cz = Mathf.Clamp(Mathf.FloorToInt(z), 0, Chunk.Size - 1);
             return WorldRenderer.Bilinear(Corner(cx, cz), Corner(cx + 1, cz), Corner(cx + 1, cz + 1), Corner(cx, cz + 1), x - cx, z - cz);
         }
 
@@ -610,7 +611,7 @@ public partial class WorldRenderer : Node3D
             for (var dir = 0; dir < 4; dir++)
             {
                 var (nx, nz) = Step(x, z, dir);
-                if (nx >= -1 && nz >= -1 && nx <= 32 && nz <= 32 && test(this[nx, nz])) return true;
+                if (nx >= -1 && nz >= -1 && nx <= Chunk.Size && nz <= Chunk.Size && test(this[nx, nz])) return true;
             }
             return false;
         }
@@ -630,7 +631,7 @@ public partial class WorldRenderer : Node3D
                 for (var dx = -1; dx <= 1; dx++)
                 {
                     var nx = x + dx; var nz = z + dz;
-                    if (nx >= -1 && nz >= -1 && nx <= 32 && nz <= 32 && _occupied[Index(nx, nz)]) return 1;
+                    if (nx >= -1 && nz >= -1 && nx <= Chunk.Size && nz <= Chunk.Size && _occupied[Index(nx, nz)]) return 1;
                 }
             return 0;
         }
