@@ -55,8 +55,8 @@ public partial class BuildingRenderer : Node3D
         {
             var net = world.Kinetics.NetworkOf(visual.Building.Id);
             var overloaded = net?.Overloaded ?? false;
-            this.SetTint(visual, overloaded);
-            this.UpdateEffects(visual, world, net);
+            SetTint(visual, overloaded);
+            UpdateEffects(visual, world, net);
             if (visual.Spinner == null || net == null || !net.Powered || _host.Paused)
             {
                 continue;
@@ -76,17 +76,17 @@ public partial class BuildingRenderer : Node3D
     {
         foreach (var child in GetChildren())
         {
-            this.RemoveChild(child);
+            RemoveChild(child);
             child.QueueFree();
         }
 
-        this._visuals.Clear();
-        this._beltItems.Clear();
+        _visuals.Clear();
+        _beltItems.Clear();
         foreach (var building in _host.World.Buildings.All)
         {
             var visual = new Visual { Building = building, Def = _host.World.Data.Machines[building.MachineId] };
-            this.AddChild(Build(visual));
-            this._visuals.Add(visual);
+            AddChild(Build(visual));
+            _visuals.Add(visual);
         }
     }
 
@@ -134,7 +134,7 @@ public partial class BuildingRenderer : Node3D
         root.Position = new Vector3(building.Origin.X + building.Width / 2.0f, 0, building.Origin.Z + building.Depth / 2.0f);
 
         var holder = root;
-        var model = ModelLibrary.Instantiate(this.ModelId(building)) ?? ModelLibrary.Instantiate(building.MachineId);
+        var model = ModelLibrary.Instantiate(ModelId(building)) ?? ModelLibrary.Instantiate(building.MachineId);
         if (model != null)
         {
             model.RotationDegrees = new Vector3(0, ModelLibrary.FacingYaw(building.Facing), 0);
@@ -157,14 +157,14 @@ public partial class BuildingRenderer : Node3D
         var lateral = v.Def.Kinetic == KineticRole.Source ? building.Depth >= building.Width : building.Facing is Direction.North or Direction.South;
         var pivot = new Node3D { RotationDegrees = new Vector3(0, lateral ? 90 : 0, 0) };
         holder.AddChild(pivot);
-        var material = this.MaterialFor(building.MachineId);
+        var material = MaterialFor(building.MachineId);
 
         switch (v.Def.Kinetic)
         {
             case KineticRole.Shaft:
                 var roller = Spinner(pivot, v, new Vector3(0, 0.45f, 0), Vector3.Right);
                 AddMesh(v, roller, new BoxMesh { Size = new Vector3(1f, 0.2f, 0.2f) }, Vector3.Zero, material);
-                AddMesh(v, roller, new BoxMesh { Size = new Vector3(0.08f, 0.26f, 0.08f) }, new Vector3(0.30f, 0, 0), this._dark);
+                AddMesh(v, roller, new BoxMesh { Size = new Vector3(0.08f, 0.26f, 0.08f) }, new Vector3(0.30f, 0, 0), _dark);
                 break;
             case KineticRole.Cog:
                 var rotor = Spinner(holder, v, new Vector3(0, 0.45f, 0), Vector3.Up);
@@ -172,20 +172,20 @@ public partial class BuildingRenderer : Node3D
                 for (var i = 0; i < 8; i++)
                 {
                     var a = i * Mathf.Tau / 8;
-                    var magnet = AddMesh(v, rotor, new BoxMesh { Size = new Vector3(0.14f, 0.16f, 0.12f) }, new Vector3(Mathf.Cos(a) * 0.40f, 0, Mathf.Sin(a) * 0.40f), material);
-                    magnet.Rotation = new Vector3(0, -a, 0);
+                    var tooth = AddMesh(v, rotor, new BoxMesh { Size = new Vector3(0.14f, 0.16f, 0.12f) }, new Vector3(Mathf.Cos(a) * 0.40f, 0, Mathf.Sin(a) * 0.40f), material);
+                    tooth.Rotation = new Vector3(0, -a, 0);
                 }
 
                 foreach (var post in new[] { Vector3.Right, Vector3.Left, Vector3.Forward, Vector3.Back })
                 {
-                    AddMesh(v, holder, new BoxMesh { Size = new Vector3(0.14f, 0.14f, 0.14f) }, (post * 0.44f) + new Vector3(0, 0.45f, 0), this._dark);
+                    AddMesh(v, holder, new BoxMesh { Size = new Vector3(0.14f, 0.14f, 0.14f) }, (post * 0.44f) + new Vector3(0, 0.45f, 0), _dark);
                 }
 
                 break;
             case KineticRole.Source:
                 var lineLength = Mathf.Max(building.Width, building.Depth);
                 var spindle = Spinner(pivot, v, new Vector3(0, 0.55f, 0), Vector3.Right);
-                AddMesh(v, spindle, new BoxMesh { Size = new Vector3(lineLength, 0.16f, 0.16f) }, Vector3.Zero, this._dark);
+                AddMesh(v, spindle, new BoxMesh { Size = new Vector3(lineLength, 0.16f, 0.16f) }, Vector3.Zero, _dark);
                 foreach (var x in new[] { -lineLength / 2f + 0.15f, lineLength / 2f - 0.15f })
                 {
                     var end = AddMesh(v, spindle, new CylinderMesh { TopRadius = 0.70f, BottomRadius = 0.70f, Height = 0.08f, RadialSegments = 20 }, new Vector3(x, 0, 0), material);
@@ -204,9 +204,9 @@ public partial class BuildingRenderer : Node3D
                 var height = MachineVisuals.Height(building.MachineId) * 0.65f;
                 AddMesh(v, holder, new BoxMesh { Size = new Vector3(building.Width - 0.12f, height, building.Depth - 0.12f) }, new Vector3(0, height / 2, 0), material);
                 var cone = Spinner(pivot, v, new Vector3(0, height, 0), Vector3.Back);
-                var rim = AddMesh(v, cone, new CylinderMesh { TopRadius = 0.30f, BottomRadius = 0.30f, Height = 0.04f, RadialSegments = 16 }, Vector3.Zero, this._metal);
+                var rim = AddMesh(v, cone, new CylinderMesh { TopRadius = 0.30f, BottomRadius = 0.30f, Height = 0.04f, RadialSegments = 16 }, Vector3.Zero, _metal);
                 rim.Rotation = new Vector3(Mathf.Pi / 2, 0, 0);
-                AddMesh(v, cone, new BoxMesh { Size = new Vector3(0.06f, 0.60f, 0.05f) }, Vector3.Zero, this._dark);
+                AddMesh(v, cone, new BoxMesh { Size = new Vector3(0.06f, 0.60f, 0.05f) }, Vector3.Zero, _dark);
                 break;
             default:
                 var bodyHeight = MachineVisuals.Height(building.MachineId);
@@ -217,7 +217,7 @@ public partial class BuildingRenderer : Node3D
         if (v.Def.Kinetic == KineticRole.None)
         {
             var offset = building.Facing.ToOffset();
-            AddMesh(v, holder, new BoxMesh { Size = new Vector3(0.18f, 0.18f, 0.18f) }, new Vector3(offset.X * (building.Width / 2.0f - 0.02f), 0.30f, offset.Z * (building.Depth / 2.0f - 0.02f)), this._dark);
+            AddMesh(v, holder, new BoxMesh { Size = new Vector3(0.18f, 0.18f, 0.18f) }, new Vector3(offset.X * (building.Width / 2.0f - 0.02f), 0.30f, offset.Z * (building.Depth / 2.0f - 0.02f)), _dark);
         }
 
         return root;
@@ -284,15 +284,15 @@ public partial class BuildingRenderer : Node3D
         var working = v.Def.Crafting
             ? world.Players.Any(p => p.Online && p.Crafting.Jobs.Count > 0 && v.Building.Tiles.Any(p.Body.CanReach))
             : (world.Machines.IsProcessor(v.Building.MachineId) || v.Def.Farm != null) && world.Machines.Status(v.Building) == Torteza.Sim.Machines.MachineStatus.Working;
-        var working2 = working && !_host.Paused;
+        var running = working && !_host.Paused;
         foreach (var emitter in v.Smoke)
         {
-            emitter.Emitting = working2;
+            emitter.Emitting = running;
         }
 
         foreach (var emitter in v.Dust)
         {
-            emitter.Emitting = working2;
+            emitter.Emitting = running;
         }
 
         foreach (var emitter in v.Splash)
@@ -433,19 +433,19 @@ public partial class BuildingRenderer : Node3D
         v.Tinted = overloaded;
         foreach (var (mesh, material) in v.Meshes)
         {
-            mesh.MaterialOverride = overloaded ? this._overload : material;
+            mesh.MaterialOverride = overloaded ? _overload : material;
         }
     }
 
     private Material MaterialFor(string machineId)
     {
-        if (this._materials.TryGetValue(machineId, out var cached))
+        if (_materials.TryGetValue(machineId, out var cached))
         {
             return cached;
         }
         var color = _host.World.Data.Machines[machineId].Color;
         var material = ModelLibrary.Stylized(new Color(color), 0.7f);
-        this._materials[machineId] = material;
+        _materials[machineId] = material;
         return material;
     }
 
