@@ -54,9 +54,9 @@ public partial class PlantRenderer : Node3D {
 				.Scaled(new Vector3(scale, scale, scale));
 			if (!transforms.TryGetValue(model, out var list))
 				transforms[model] = list = new List<Transform3D>();
-			if (!tiles.TryGetValue(model, out var list2))
-				tiles[model] = list2 = new List<GridPos>();
-			list2.Add(pos);
+			if (!tiles.TryGetValue(model, out var positions))
+				tiles[model] = positions = new List<GridPos>();
+			positions.Add(pos);
 			Vector3 c = GridMath.TileCenter(pos);
 			// sit on the terrain surface
 			c.Y = WorldRenderer.GroundHeight(w.Map, c.X, c.Z);
@@ -78,10 +78,10 @@ public partial class PlantRenderer : Node3D {
 				AddChild(mm);
 				_nodes[model] = mm;
 			}
-			var mmNode = mm.Multimesh;
-			mmNode.InstanceCount = list.Count;
+			var multimesh = mm.Multimesh;
+			multimesh.InstanceCount = list.Count;
 			for (int i = 0; i < list.Count; i++)
-				mmNode.SetInstanceTransform(i, list[i]);
+				multimesh.SetInstanceTransform(i, list[i]);
 		}
 	}
 }

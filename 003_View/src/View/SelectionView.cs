@@ -115,10 +115,10 @@ public partial class SelectionView : Node3D
         if (buildId is not null)
         {
             // While building: preview the area where this farm would work.
-            if (hover is not { } h || world.Data.Machines[buildId].Farm is not { } pd)
+            if (hover is not { } h || world.Data.Machines[buildId].Farm is not { } farm)
                 return null;
-            var (pw, pdp) = Footprint.Size(world.Data.Machines[buildId], _interaction.Facing);
-            return (Footprint.Origin(h, pw, pdp), pw, pdp, pd);
+            var (width, depth) = Footprint.Size(world.Data.Machines[buildId], _interaction.Facing);
+            return (Footprint.Origin(h, width, depth), width, depth, farm);
         }
         else
         {
@@ -153,10 +153,10 @@ public partial class SelectionView : Node3D
             var pos = tiles[i];
             var wet = world.Map.GetTile(pos).Terrain is Terrain.Water or Terrain.River;
 
-            var useful = (def.Kind == FarmKind.Plant
+            var useful = def.Kind == FarmKind.Plant
                 ? plantables.Any(item => world.CanPlantTile(pos, item) == ActionError.None)
-                : world.MachineCollectable(pos, def.Kind) is not null);
-            var y = Mathf.Max(WorldRenderer.GroundHeight(world.Map, pos.X + 0.5f, pos.Z + 0.5f), -0.08f)
+                : world.MachineCollectable(pos, def.Kind) is not null;
+            var y = Mathf.Max(WorldRenderer.GroundHeight(world.Map, pos.X + 0.5f, pos.Z + 0.5f), WorldRenderer.WaterLevel)
                 + 0.04f;
             _area.SetInstanceTransform(i, new Transform3D(Basis.Identity, new Vector3(pos.X + 0.5f, y, pos.Z + 0.5f)));
             _area.SetInstanceColor(
