@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using Torteza.Game;
+using Torteza.Sim.Core;
 using Godot;
 
 namespace Torteza.View;
@@ -60,7 +61,7 @@ public partial class DayCycle : Node
     /// <summary>Jump to a given day fraction in [0, 1), keeping the clock running from there. Drives the --time argument.</summary>
     public void SetTime(float timeOfDay)
     {
-        var span = MinutesPerDay * 60f * 20f;
+        var span = MinutesPerDay * 60f * SimClock.TicksPerSecond;
         StartTime = Mathf.PosMod(timeOfDay - _host.World.Tick / span, 1f);
         Apply();
     }
@@ -83,7 +84,7 @@ public partial class DayCycle : Node
 
     private void Apply()
     {
-        var span = MinutesPerDay * 60f * 20f;
+        var span = MinutesPerDay * 60f * SimClock.TicksPerSecond;
         var simTick = _host.World.Tick + (float)_host.Alpha;
         TimeOfDay = Running ? Mathf.PosMod(StartTime + simTick / span, 1f) : StartTime;
 

@@ -124,12 +124,12 @@ public partial class IsoCameraRig : Node3D
     /// The ground footprints of the rig's X and Z axes, flattened to y = 0
     /// and normalized.
     /// </summary>
-    public (Vector3 dir, Vector3 forward) GroundAxes()
+    public (Vector3 right, Vector3 forward) GroundAxes()
     {
         var b = GlobalBasis;
-        var dir = new Vector3(b.X.X, 0f, b.X.Z).Normalized();
+        var right = new Vector3(b.X.X, 0f, b.X.Z).Normalized();
         var forward = new Vector3(b.Z.X, 0f, b.Z.Z).Normalized();
-        return (dir, forward);
+        return (right, forward);
     }
 
     public override void _UnhandledInput(InputEvent @event)

@@ -183,7 +183,7 @@ public static class ModelLibrary
     public static string TreeModel(Biome biome, int x, int z)
     {
         var roll = Hash.Unit(32485, x, z);
-        var id = biome switch
+        return biome switch
         {
             Biome.Mountains or Biome.Taiga => roll < 0.6 ? "tree_pine" : "tree_pine_tall",
             Biome.Swamp => "tree_swamp",
@@ -192,7 +192,6 @@ public static class ModelLibrary
             Biome.Forest => roll < 0.45 ? "tree_oak" : roll < 0.82 ? "tree_mature" : roll < 0.92 ? "tree_pine" : roll < 0.97 ? "tree_autumn" : "tree_autumn_red",
             _ => roll < 0.62 ? "tree_mature" : roll < 0.95 ? "tree_oak" : "tree_autumn",
         };
-        return id;
     }
 
     /// <summary>Every MeshInstance3D inside (and including) a node.</summary>

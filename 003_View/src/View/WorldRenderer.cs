@@ -480,7 +480,7 @@ public partial class WorldRenderer : Node3D
 
                 // The density slider thins decorations by dividing the same unit hashes by
                 // its factor, so every option's slice shrinks alike and nothing is re-rolled.
-                for (var which = 0; which < 2; which++)
+                for (var which = 0; which < Decorations.SlotsPerTile; which++)
                 {
                     var roll = (float)Hash.Unit(0xDEC0ul + (ulong)which, x, z) / scale;
                     string? model = null;
