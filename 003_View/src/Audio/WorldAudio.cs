@@ -228,8 +228,8 @@ namespace Torteza.Audio
                 case MachinePlaced p:
                     var placed = World.Buildings.ById(p.BuildingId);
                     if (placed is null) break;
-                    var pd = World.Data.Machines[placed.MachineId];
-                    Audio.PlayAt(pd is not null && (pd.IsBelt || pd.Kinetic is KineticRole.Shaft or KineticRole.Cog)
+                    var def = World.Data.Machines[placed.MachineId];
+                    Audio.PlayAt(def is not null && (def.IsBelt || def.Kinetic is KineticRole.Shaft or KineticRole.Cog)
                                      ? "build_belt" : "build_place", CenterOf(placed));
                     break;
                 case MachineUpgraded u:

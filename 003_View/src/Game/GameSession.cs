@@ -311,9 +311,9 @@ public partial class GameSession : Node
             _showcaseNext = false;
             CurrentSaveId = "";
             _meta = new SaveData { Name = "Vitrine" };
-            var vitrine = ShowcaseWorld.Create(Data);
+            var showcase = ShowcaseWorld.Create(Data);
             LocalPlayerId = PlayerState.HostId;
-            return vitrine;
+            return showcase;
         }
         var request = _pending ?? new NewGame("Teste (F6)", RandomSeedText(), "dev-f6"); // game scene opened directly
         _pending = null;

@@ -61,7 +61,7 @@ namespace Torteza.Dev
         {
             GD.Print("-- configurações");
             GameSettings.ResetControls();
-            var menu = GD.Load<PackedScene>("res://scenes/MainMenu.tscn").Instantiate<MainMenu>();
+            var menu = GD.Load<PackedScene>(GameSession.MenuScene).Instantiate<MainMenu>();
             AddChild(menu);
             await Frames(2);
 
@@ -115,7 +115,7 @@ namespace Torteza.Dev
             SaveStore.Write(id, new SaveData { Name = "Smoke Temp", SeedText = "1", Seed = 1,
                 SavedUtc = DateTime.UtcNow.ToString("o") });
 
-            var menu = GD.Load<PackedScene>("res://scenes/MainMenu.tscn").Instantiate<MainMenu>();
+            var menu = GD.Load<PackedScene>(GameSession.MenuScene).Instantiate<MainMenu>();
             AddChild(menu);
             await Frames(2);
 
@@ -161,7 +161,7 @@ namespace Torteza.Dev
         async Task GameChecks()
         {
             GD.Print("-- jogo");
-            var game = GD.Load<PackedScene>("res://scenes/Game.tscn").Instantiate();
+            var game = GD.Load<PackedScene>(GameSession.GameScene).Instantiate();
             AddChild(game);
             await Frames(3);
 
@@ -393,7 +393,7 @@ namespace Torteza.Dev
         {
             GD.Print("-- rede cinética e serra");
             GameSession.Instance.PrepareDevGame("Smoke (cinética)", "19", "dev-smoke");
-            var game = GD.Load<PackedScene>("res://scenes/Game.tscn").Instantiate();
+            var game = GD.Load<PackedScene>(GameSession.GameScene).Instantiate();
             AddChild(game);
             await Frames(3);
 
@@ -926,8 +926,8 @@ namespace Torteza.Dev
             windows.Show(GameWindows.Kind.Machine, planter.Id);
             await Frames(2);
             Check(FindAll<Label>(game).Any(x => x.Text.StartsWith("Planta mudas")), "janela do plantador explica o que ele faz");
-            var area3 = game.FindChild("FarmArea", true, false) as MultiMeshInstance3D;
-            Check(area3 != null && area3.Visible && area3.Multimesh.InstanceCount == area.Count,
+            var farmArea = game.FindChild("FarmArea", true, false) as MultiMeshInstance3D;
+            Check(farmArea != null && farmArea.Visible && farmArea.Multimesh.InstanceCount == area.Count,
                   "área do plantador marcada no chão");
             Press(FindAll<Button>(game).FirstOrDefault(b => b.TooltipText == "Muda" && b.IsVisibleInTree() && b.GetParent() is GridContainer));
             world.Submit(new InsertCommand(layout.Value.Planter, "seaweed", int.MaxValue), 1);
@@ -943,10 +943,10 @@ namespace Torteza.Dev
             host.Speed = 20;
             await Seconds(1.2);
             host.Speed = 1;
-            var semeadas = area.Count(t => world.Map.GetTile(t).Feature == Feature.Plant);
-            var algas = area.Count(t => world.Map.GetTile(t).Feature == Feature.Seaweed && world.Regrowth.ContainsKey(t));
-            Check(semeadas >= 3, $"plantador planta as mudas em volta ({semeadas})");
-            Check(free == 0 || algas >= 1, $"plantador semeia alga na água ({algas} de {Math.Min(free, 3)})");
+            var planted = area.Count(t => world.Map.GetTile(t).Feature == Feature.Plant);
+            var seaweed = area.Count(t => world.Map.GetTile(t).Feature == Feature.Seaweed && world.Regrowth.ContainsKey(t));
+            Check(planted >= 3, $"plantador planta as mudas em volta ({planted})");
+            Check(free == 0 || seaweed >= 1, $"plantador semeia alga na água ({seaweed} de {Math.Min(free, 3)})");
             world.Submit(new InsertCommand(layout.Value.Planter, "compost", int.MaxValue), 1);
             await Frames(1);
             host.Speed = 20;
