@@ -414,9 +414,9 @@ public sealed partial class World
 
     private ActionError ApplyLaunch(LaunchCommand cmd)
     {
-        var it = Buildings.At(cmd.Tile);
-        if (it == null || !Data.Machines[it.MachineId].Delivery) return ActionError.NoBuilding;
-        if (!it.Tiles.Any(Me.Body.CanReach)) return ActionError.OutOfReach;
+        var pad = Buildings.At(cmd.Tile);
+        if (pad == null || !Data.Machines[pad.MachineId].Delivery) return ActionError.NoBuilding;
+        if (!pad.Tiles.Any(Me.Body.CanReach)) return ActionError.OutOfReach;
         if (!Progression.ReadyToLaunch(this)) return ActionError.NotReady;
         var won = Progression.CurrentChapterId;
         Progression.Complete(this);
