@@ -31,6 +31,9 @@ public partial class DayCycle : Node
     /// <summary>Strength of cloud shadows, scaled by each keyframe's cloud factor.</summary>
     [Export] public float CloudShadows = 0.42f;
 
+    /// <summary>Simulation ticks in one in-game day.</summary>
+    private float TicksPerDay => MinutesPerDay * 60f * SimClock.TicksPerSecond;
+
     /// <summary>The current day progress, [0, 1).</summary>
     public float TimeOfDay { get; private set; }
 
@@ -61,8 +64,7 @@ public partial class DayCycle : Node
     /// <summary>Jump to a given day fraction in [0, 1), keeping the clock running from there. Drives the --time argument.</summary>
     public void SetTime(float timeOfDay)
     {
-        var span = MinutesPerDay * 60f * SimClock.TicksPerSecond;
-        StartTime = Mathf.PosMod(timeOfDay - _host.World.Tick / span, 1f);
+        StartTime = Mathf.PosMod(timeOfDay - _host.World.Tick / TicksPerDay, 1f);
         Apply();
     }
 
@@ -84,9 +86,8 @@ public partial class DayCycle : Node
 
     private void Apply()
     {
-        var span = MinutesPerDay * 60f * SimClock.TicksPerSecond;
         var simTick = _host.World.Tick + (float)_host.Alpha;
-        TimeOfDay = Running ? Mathf.PosMod(StartTime + simTick / span, 1f) : StartTime;
+        TimeOfDay = Running ? Mathf.PosMod(StartTime + simTick / TicksPerDay, 1f) : StartTime;
 
         var k = Sample(TimeOfDay);
         var az = (TimeOfDay - 0.25f) * Mathf.Tau;
