@@ -101,7 +101,7 @@ public sealed class LockstepClient : INetEventListener, IDisposable
 
     /// <summary>
     /// Steps the next frame if one is here; false while it waits for the
-    /// network.
+    /// network, or when that frame put the world out of step and it left.
     /// </summary>
     public bool StepOne()
     {
@@ -111,6 +111,8 @@ public sealed class LockstepClient : INetEventListener, IDisposable
         if (World.Tick != frame.Tick)
         {
             CloseReason = $"Frame {frame.Tick} chegou no tick {World.Tick}.";
+            Disconnect();
+            return false;
         }
         if (World.Tick % Protocol.HashInterval == 0 && _server != null)
         {

@@ -69,6 +69,18 @@ public class NetTests
     }
 
     [Fact]
+    public void AClientOutOfStepLeavesWithTheReason()
+    {
+        using var server = Host();
+        using var client = Connect(server, DataHash, "bia-profile");
+        Assert.True(Pump(server, client, () => client.State == LockstepClient.ClientState.Playing));
+        client.World!.Step(); // a tick ahead of the server's frames
+        Assert.True(Pump(server, client, () => client.State == LockstepClient.ClientState.Closed));
+        Assert.StartsWith("Frame ", client.CloseReason);
+        Assert.True(Pump(server, client, () => server.ClientCount == 0));
+    }
+
+    [Fact]
     public void OtherDataAndAKeyAlreadyOnlineAreRefused()
     {
         using var server = Host();
