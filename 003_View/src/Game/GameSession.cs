@@ -65,6 +65,8 @@ public partial class GameSession : Node
     public string? NetworkMessage { get; set; }
     public string HostingStatus { get; private set; } = "";
     private int _upnpPort;
+    // The router worker and LeaveNetwork take turns on Server, the mapped port and the status.
+    private readonly object _upnpLock = new();
 
     public override void _EnterTree()
     {
@@ -229,7 +231,7 @@ public partial class GameSession : Node
         Server = server;
         HostingStatus = tryUpnp ? "Procurando o roteador (UPnP)…" : "";
         if (tryUpnp)
-            System.Threading.Tasks.Task.Run(() => OpenRouterPort(port));
+            System.Threading.Tasks.Task.Run(() => OpenRouterPort(server, port));
         return null;
     }
 
@@ -241,8 +243,8 @@ public partial class GameSession : Node
             .Distinct().ToList();
 
     /// <summary>Asks the router (UPnP) for a UDP mapping to us, so friends can come by internet.
-    /// Best effort: many home networks disable UPnP.</summary>
-    private void OpenRouterPort(int port)
+    /// Best effort: many home networks disable UPnP. Once hosting stopped, it reports nothing and undoes its mapping.</summary>
+    private void OpenRouterPort(Torteza.Net.LockstepServer server, int port)
     {
         try
         {
@@ -251,20 +253,35 @@ public partial class GameSession : Node
                 || u.GetGateway() is not { } gateway
                 || !gateway.IsValidGateway())
             {
-                HostingStatus = $"Roteador sem UPnP: para amigos de fora, abra a porta UDP {port} no roteador.";
+                Report(server, $"Roteador sem UPnP: para amigos de fora, abra a porta UDP {port} no roteador.");
                 return;
             }
             int add = u.AddPortMapping(port, port, "Torteza", "UDP", 0);
             string ext = u.QueryExternalAddress();
             if (add == (int)Godot.Upnp.UpnpResult.Success)
             {
-                _upnpPort = port;
-                HostingStatus = $"Porta aberta no roteador. Endereço para amigos de fora: {ext}:{port}";
+                lock (_upnpLock)
+                {
+                    if (Server == server)
+                    {
+                        _upnpPort = port;
+                        HostingStatus = $"Porta aberta no roteador. Endereço para amigos de fora: {ext}:{port}";
+                        return;
+                    }
+                }
+                u.DeletePortMapping(port, "UDP"); // hosting stopped while the router answered
             }
             else
-                HostingStatus = $"O roteador recusou abrir a porta (UPnP). Abra a porta UDP {port} nele à mão.";
+                Report(server, $"O roteador recusou abrir a porta (UPnP). Abra a porta UDP {port} nele à mão.");
         }
-        catch (Exception e) { HostingStatus = $"UPnP falhou ({e.Message}). Abra a porta UDP {port} no roteador."; }
+        catch (Exception e) { Report(server, $"UPnP falhou ({e.Message}). Abra a porta UDP {port} no roteador."); }
+    }
+
+    /// <summary>The router's answer for the status line, unless that hosting has stopped.</summary>
+    private void Report(Torteza.Net.LockstepServer server, string status)
+    {
+        lock (_upnpLock)
+            if (Server == server) HostingStatus = status;
     }
 
     public void LeaveNetwork()
@@ -273,9 +290,13 @@ public partial class GameSession : Node
         if (server is not null)
         {
             server.Stop();
-            Server = null;
-            int port = _upnpPort;
-            _upnpPort = 0;
+            int port;
+            lock (_upnpLock)
+            {
+                Server = null;
+                port = _upnpPort;
+                _upnpPort = 0;
+            }
             if (port != 0)
                 System.Threading.Tasks.Task.Run(() =>
                 {
