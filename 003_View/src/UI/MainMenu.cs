@@ -241,6 +241,10 @@ public partial class MainMenu : Control
             && key.PhysicalKeycode == Key.Escape
             && !_home.Visible && !_settings.Visible)
         {
+            if (_multiplayer.Visible)
+            {
+                GameSession.Instance.LeaveNetwork(); // as its Voltar button: a join in progress stops
+            }
             ShowPage(_home);
             GetViewport().SetInputAsHandled();
         }
