@@ -179,6 +179,7 @@ public partial class GameAudio : Node
         if (_music[_musicActive].Playing)
         {
             _musicActive = 1 - _musicActive;
+            _music[_musicActive].Stop(); // a voz que ainda apagava não volta
             _gapLeft = 2.0; // atravessa, não corta
         }
         else
