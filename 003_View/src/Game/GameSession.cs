@@ -260,16 +260,8 @@ public partial class GameSession : Node
             string ext = u.QueryExternalAddress();
             if (add == (int)Godot.Upnp.UpnpResult.Success)
             {
-                lock (_upnpLock)
-                {
-                    if (Server == server)
-                    {
-                        _upnpPort = port;
-                        HostingStatus = $"Porta aberta no roteador. Endereço para amigos de fora: {ext}:{port}";
-                        return;
-                    }
-                }
-                u.DeletePortMapping(port, "UDP"); // hosting stopped while the router answered
+                if (!Report(server, $"Porta aberta no roteador. Endereço para amigos de fora: {ext}:{port}", port))
+                    u.DeletePortMapping(port, "UDP"); // hosting stopped while the router answered
             }
             else
                 Report(server, $"O roteador recusou abrir a porta (UPnP). Abra a porta UDP {port} nele à mão.");
@@ -277,11 +269,17 @@ public partial class GameSession : Node
         catch (Exception e) { Report(server, $"UPnP falhou ({e.Message}). Abra a porta UDP {port} no roteador."); }
     }
 
-    /// <summary>The router's answer for the status line, unless that hosting has stopped.</summary>
-    private void Report(Torteza.Net.LockstepServer server, string status)
+    /// <summary>The router's answer for the status line, with the port it mapped (0: none);
+    /// false, changing nothing, once that hosting has stopped.</summary>
+    private bool Report(Torteza.Net.LockstepServer server, string status, int mappedPort = 0)
     {
         lock (_upnpLock)
-            if (Server == server) HostingStatus = status;
+        {
+            if (Server != server) return false;
+            _upnpPort = mappedPort;
+            HostingStatus = status;
+            return true;
+        }
     }
 
     public void LeaveNetwork()
